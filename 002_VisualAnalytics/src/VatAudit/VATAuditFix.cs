@@ -228,6 +228,17 @@ CREATE TABLE dbo.tblVatAuditLog(
     After     nvarchar(600)  NULL);";
 
         /// <summary>
+        /// Applies the header fix to the chosen invoices that have an accepted archive copy of an
+        /// allowed seller TRN, and returns how many were committed.
+        /// </summary>
+        public static int ApplyIds(string cs, IEnumerable<int> iids, ICollection<string> allowedTrns, string user, string via)
+        {
+            var byInv = AcceptedByInv(cs, iids, allowedTrns);
+            List<string> errors;
+            return ApplyHeaders(cs, iids.Where(byInv.ContainsKey), user, via, out errors);
+        }
+
+        /// <summary>
         /// Applies header fixes one invoice per transaction and returns how many were committed.
         /// Per-invoice failures go to errors and the loop continues. Invoices skipped as already
         /// cleared or reported, or matched by no update, are neither counted nor listed as errors.

@@ -242,6 +242,40 @@ namespace Visual.Analytics.VatAudit {
             }
         }
 
+        public sealed class UploadResult
+        {
+            public string Error { get; set; }
+            public int Id { get; set; }
+            /// <summary>How many days a case is kept before an upload drops it.</summary>
+            public int Kept { get; set; }
+        }
+
+        /// <summary>Stores an uploaded file through Add, keeps the mapping detected for it unless the case
+        /// already has one, and drops the other cases older than keepDays.</summary>
+        public static UploadResult Upload(string cs, string fileName, FileMapping map, byte[] data, string via, int keepDays, string user)
+        {
+            var res = new UploadResult { Kept = keepDays };
+            try
+            {
+                bool existed;
+                res.Id = Add(cs, fileName, data, user, via, out existed);
+                using (var cn = new SqlConnection(cs))
+                {
+                    cn.Open();
+                    using (var c = new SqlCommand("UPDATE dbo." + Table + " SET Map = @m WHERE Id = @id AND Map IS NULL; " +
+                        "DELETE dbo." + Table + " WHERE Id <> @id AND CreatedAt < DATEADD(day, -@k, GETDATE())", cn) { CommandTimeout = 120 })
+                    {
+                        c.Parameters.AddWithValue("@id", res.Id);
+                        c.Parameters.AddWithValue("@m", MapText(map));
+                        c.Parameters.AddWithValue("@k", keepDays);
+                        c.ExecuteNonQuery();
+                    }
+                }
+            }
+            catch (SqlException e) { res.Error = e.Message; }
+            return res;
+        }
+
         public static bool SaveRecon(string cs, int id, FileMapping m, ReconSummary s, int advice, string user)
         {
             using (var cn = new SqlConnection(cs))

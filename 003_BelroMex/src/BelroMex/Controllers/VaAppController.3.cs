@@ -169,7 +169,7 @@ namespace BelroMex.Controllers
             {
                 var tg = await TargetAsync(s, c, year, ar).ConfigureAwait(false);
                 if (tg.Error != null) return Json(new { ok = false, error = tg.Error });
-                var sn = await Task.Run(() => Visual.Analytics.VatAudit.VatAuditSnap.Compare(tg.Cs, id)).ConfigureAwait(false);
+                var sn = await Task.Run(() => Visual.Analytics.VatAudit.VatAuditSnap.Compare(tg.Cs, id, ar)).ConfigureAwait(false);
                 // A null result from Compare means the snapshot id is not there.
                 if (sn == null) return Json(new { ok = false, error = ar ? "اللقطة غير موجودة. حدّث القائمة." : "The snapshot does not exist. Refresh the list." });
                 return Json(new { ok = true, admin = s.IsAdmin, snap = sn });
@@ -247,7 +247,7 @@ namespace BelroMex.Controllers
                     return Json(new { ok = false, message = ar ? "هذا هو المشترك المفتوح الآن. اختر مشترك السنة الأخرى." : "This is the subscriber open now. Choose the other year's subscriber." });
 
                 // Checked like the sign-in itself.
-                var sv = await CheckSignInAsync(model, ip, checkTrusted: false).ConfigureAwait(false);
+                var sv = await CheckSignInAsync(model, ip, moduleBit: false).ConfigureAwait(false);
                 if (sv.Refusal != null) return sv.Refusal;
                 // After a successful check the throttle for this address is cleared, the same as
                 // after a sign-in.

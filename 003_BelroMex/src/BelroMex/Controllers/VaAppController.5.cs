@@ -454,16 +454,16 @@ namespace BelroMex.Controllers
                 case "UpCheck":             return 16;
 
                 case "BranchTaxData":
-                case "EntTaxData":
+                case "DashEntTx":
                 case "DashData":
                 case "FixApply":
                 case "WizData":
-                case "BuyData":
+                case "DashBuyRep":
                 case "DupData":
                 case "FixData":
                 case "ReadyData":
-                case "CheckData":
-                case "ItemTaxData":         return 2;
+                case "DashChks":
+                case "DashItm":         return 2;
 
                 case "ReviewSave":
                 case "SnapTake":

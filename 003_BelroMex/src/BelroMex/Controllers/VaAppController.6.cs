@@ -14,7 +14,7 @@ namespace BelroMex.Controllers
         [HttpPost]
         public async Task<ActionResult> DashChks(string from, string to)
         {
-            return await VatAuditData.Wrap(nameof(DashChks), async (s, c, ar) =>
+            return await Run(nameof(DashChks), false, true, async (s, c, ar) =>
             {
                 // A bad range returns before any database work starts.
                 if (!VatAuditData.Range(from,to,out var f,out var t)) return BadRange(ar);
@@ -47,14 +47,14 @@ namespace BelroMex.Controllers
                     capped=capped|cntCapped,
                     names=Enumerable.Range(0,7).Select(i=>VatAuditChecks.KindName(i,ar)).ToList()
                 });
-            });
+            }, false, from, to);
         }
 
         // ===== إدخالات القيود — تعرّض أسباب الحساب للمراجع =====
         [HttpPost]
         public async Task<ActionResult> DashEntTx(string from, string to, int branch, int threshold, bool przSale, bool przBuy, bool? przEnt)
         {
-            return await VatAuditData.Wrap(nameof(DashEntTx), async (s, c, ar) =>
+            return await Run(nameof(DashEntTx), false, true, async (s, c, ar) =>
             {
                 if (!VatAuditData.Range(from,to,out var f,out var tt)) return BadRange(ar);
                 var r = await Task.Run(()=>
@@ -84,14 +84,14 @@ namespace BelroMex.Controllers
                     capped=capped|cap2||r.Accounts.Count>MaxRows,
                     checks=VatSelfChecks.Entries(r,ar)
                 });
-            });
+            }, false, from, to);
         }
 
         // ===== ⑨ البنود والمنتجات — التحميل من قاعدة البيانات =====
         [HttpPost]
         public async Task<ActionResult> DashItm(string from, string to, int branch, bool przSale, bool przBuy, bool? przEnt)
         {
-            return await VatAuditData.Wrap(nameof(DashItm), async (s, c, ar) =>
+            return await Run(nameof(DashItm), false, true, async (s, c, ar) =>
             {
                 if (!VatAuditData.Range(from,to,out var f,out var t)) return BadRange(ar);
                 var r = await Task.Run(()=>
@@ -118,14 +118,14 @@ namespace BelroMex.Controllers
                     reviewed=r.Invoices.Count(i=>!i.RvOpen), capped=capped||r.Items.Count>MaxRows,
                     checks=VatSelfChecks.Items(r,ar)
                 });
-            });
+            }, false, from, to);
         }
 
         // ===== ⑧ تقرير المشتريات — التحميل من قاعدة البيانات =====
         [HttpPost]
         public async Task<ActionResult> DashBuyRep(string from, string to, int branch, bool przSale, bool przBuy, bool? przEnt)
         {
-            return await VatAuditData.Wrap(nameof(DashBuyRep), async (s, c, ar) =>
+            return await Run(nameof(DashBuyRep), false, true, async (s, c, ar) =>
             {
                 if (!VatAuditData.Range(from,to,out var f,out var t)) return BadRange(ar);
                 var res = await Task.Run(()=>
@@ -148,7 +148,7 @@ namespace BelroMex.Controllers
                     names=Enumerable.Range(0,5).Select(i=>VatAuditBuys.KindName(i,ar)).ToList(),
                     checks=res.checks
                 });
-            });
+            }, false, from, to);
         }
     }
 }

@@ -22,25 +22,14 @@ namespace BelroMex.Controllers
             // invoices.
             if (!s.IsAdmin)
                 return Json(new { ok = false, message = ar ? "الإصلاح للمدير." : "Fixing is for an admin." });
-            // Ids may be separated by commas, spaces or semicolons. A token that fails to parse
-            // becomes 0 and is dropped together with negatives, and duplicates are removed. For
-            // example, "5, 5;x,-2" yields just [5].
-            var ids = (iids ?? "").Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(x =>
-                {
-                    int i;
-                    return int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out i) ? i : 0;
-                })
-                .Where(v => v > 0)
-                .Distinct()
-                .ToList();
+            var ids = SplitIds(iids);
             // If nothing survives the filtering, the request is answered before any database work.
             if (ids.Count == 0)
                 return Json(new { ok = false, message = ar ? "لم تحدد فواتير." : "No invoices selected." });
-            // errors stays null unless ApplyHeaders fills it through ref, so the reply may carry a
+            // errors is whatever ApplyHeaders hands back through out, so the reply may carry a
             // null errors field.
             List<string> errors = null;
-            int done = await Task.Run(() => VatAuditFix.ApplyHeaders(c.Cs, ids, s.UserName ?? "", PreVia, ref errors)).ConfigureAwait(false);
+            int done = await Task.Run(() => VatAuditFix.ApplyHeaders(c.Cs, ids, s.UserName ?? "", PreVia, out errors)).ConfigureAwait(false);
             return Json(new { ok = true, done, errors });
         }
 
@@ -116,8 +105,8 @@ namespace BelroMex.Controllers
             if (sheets == null || sheets.Count == 0 || sheets.All(x => x.Rows.Count == 0))
                 return Json(new { ok = false, message = ar ? "الملف فارغ أو غير مقروء. ارفع ملف الهيئة بصيغة xlsx أو CSV." : "The file is empty or unreadable. Upload the ZATCA file as xlsx or CSV." });
             bool existed = false;
-            // existed is set by Add through ref and is returned together with id as they come.
-            int id = await Task.Run(() => VatAuditCases.Add(c.Cs, name, data, s.UserName ?? "", PreVia, ref existed)).ConfigureAwait(false);
+            // existed is set by Add through out and is returned together with id as they come.
+            int id = await Task.Run(() => VatAuditCases.Add(c.Cs, name, data, s.UserName ?? "", PreVia, out existed)).ConfigureAwait(false);
             var zc = await Task.Run(() => VatAuditCases.Get(c.Cs, id)).ConfigureAwait(false);
             var map = VatAuditCases.ParseMap(zc?.Map);
             // Detect receives the stored mapping's sheet, or null when the case has none.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using System.Web;
@@ -78,6 +79,47 @@ namespace BelroMex.Data
 
 
     /// <summary>
+    /// Failures per key (an address, "vareg|" + address, a server token), kept in memory over a
+    /// window of a quarter of an hour: a key is held back once it has reached its limit within
+    /// the window, and a good sign-in resets it.
+    /// </summary>
+    public static class LoginThrottle
+    {
+        internal static TimeSpan Window = TimeSpan.FromMinutes(15);
+        /// <summary>Sign-in failures from one address before it must wait.</summary>
+        public const int CaptchaAfter = 5;
+        private static readonly Dictionary<string, List<DateTime>> Fails =
+            new Dictionary<string, List<DateTime>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>How many failures the key has within the window, dropping older ones.</summary>
+        private static int Count(string key)
+        {
+            List<DateTime> l;
+            if (!Fails.TryGetValue(key ?? "", out l)) return 0;
+            var since = DateTime.UtcNow - Window;
+            l.RemoveAll(t => t <= since);
+            if (l.Count == 0) Fails.Remove(key ?? "");
+            return l.Count;
+        }
+
+        public static bool Reached(string key, int max) { lock (Fails) return Count(key) >= max; }
+        public static bool NeedsCaptcha(string key) { return Reached(key, CaptchaAfter); }
+
+        public static void RegisterFailure(string key)
+        {
+            lock (Fails)
+            {
+                Count(key);
+                List<DateTime> l;
+                if (!Fails.TryGetValue(key ?? "", out l)) Fails[key ?? ""] = l = new List<DateTime>();
+                l.Add(DateTime.UtcNow);
+            }
+        }
+
+        public static void Reset(string key) { lock (Fails) Fails.Remove(key ?? ""); }
+    }
+
+    /// <summary>
     /// One call at the editor routes: nothing is blocked locally.
     /// </summary>
     public static class SubscriptionGuard
@@ -113,6 +155,25 @@ namespace BelroMex.Data
             if (string.IsNullOrWhiteSpace(user)) b.IntegratedSecurity = true;    // Windows authentication; no SQL logins required of clients
             else { b.UserID = user; b.Password = password ?? ""; }
             return b.ConnectionString;
+        }
+
+        /// <summary>
+        /// A setting of the company database by key (dbo.tblSettings: [Key], [Value]); the default
+        /// when the setting, its value or its table is absent.
+        /// </summary>
+        public static string SettingsValue(string cs, string key, string defaultValue)
+        {
+            using (var cn = new SqlConnection(cs))
+            {
+                cn.Open();
+                using (var cmd = new SqlCommand("IF OBJECT_ID(N'dbo.tblSettings', N'U') IS NOT NULL SELECT TOP 1 [Value] FROM dbo.tblSettings WHERE [Key] = @k", cn))
+                {
+                    cmd.Parameters.AddWithValue("@k", key);
+                    var v = cmd.ExecuteScalar();
+                    var text = v == null || v == System.DBNull.Value ? "" : System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture).Trim();
+                    return text.Length > 0 ? text : defaultValue;
+                }
+            }
         }
     }
 }

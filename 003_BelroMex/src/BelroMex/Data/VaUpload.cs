@@ -46,7 +46,7 @@ namespace BelroMex.Data
             res.Env = await ZatcaData.EnvironmentAsync(cs).ConfigureAwait(false);
 
             List<PreIssue> seller = null; List<PreRaw> raws = null;
-            var all = await Task.Run(() => VatPreCheck.Period(cs, from, toExclusive, 0.05m, now, ar, ref seller, ref raws)).ConfigureAwait(false);
+            var all = await Task.Run(() => VatPreCheck.Period(cs, from, toExclusive, 0.05m, now, ar, out seller, out raws)).ConfigureAwait(false);
             res.Seller = seller ?? new List<PreIssue>();
             // حالة الهيئة في السيمولاشن قناة منفصلة تماماً (ApiTest في tblSaleInvoice، لا ApiNumber)
             if (res.Env.IsSimulation == 1 && all.Count > 0)

@@ -18,6 +18,24 @@ namespace BelroMex.Data
     /// </summary>
     public static class VatAuditData
     {
+        /// <summary>
+        /// Ids may be separated by commas, spaces or semicolons. A token that fails to parse
+        /// becomes 0 and is dropped together with negatives, and duplicates are removed. For
+        /// example, "5, 5;x,-2" yields just [5].
+        /// </summary>
+        public static List<int> SplitIds(string iids)
+        {
+            return (iids ?? "").Split(new[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(x =>
+                {
+                    int i;
+                    return int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out i) ? i : 0;
+                })
+                .Where(v => v > 0)
+                .Distinct()
+                .ToList();
+        }
+
         /// <summary>The licence evaluation for an app session, cached for a
         /// minute unless a refresh is asked for.</summary>
         public static async Task<VatAuditData.Ctx> GetForAppAsync(VaAppSession s, string ip, bool refresh = false)
