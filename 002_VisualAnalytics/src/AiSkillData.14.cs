@@ -156,7 +156,13 @@ namespace Visual.Analytics
             /// is neither leaf, main nor checkable.
             /// </summary>
             public bool Checkable { get { return this.Leaf || this.Main; } }
-            public int Style = 3;
+            /// <summary>The nature declared on the card: 1 debit, 2 credit, 4 stopped; null when none (either side).</summary>
+            public int? Style;
+            public bool Stopped { get { return this.Style == 4; } }
+            /// <summary>0 a sub account, 1 a main account.</summary>
+            public int Type { get { return this.Main ? 1 : 0; } }
+            /// <summary>The name in the report's language.</summary>
+            public string Name = "";
             public bool Orphan, FParent, Visited, Aggr, StockLine, ClearLine, CapLine;
             public double Bal, Dr, Cr;
             public int Mov;
@@ -236,6 +242,8 @@ namespace Visual.Analytics
         private sealed class TRole
         {
             public int Tp, Zprid, Aid, Docs, Hits;
+            /// <summary>The book's option: its document kind (ZPRID) within the type.</summary>
+            public int Opt { get { return this.Zprid; } }
             public bool Same;
             public string Book = "";
             public string Role = "";
@@ -247,7 +255,7 @@ namespace Visual.Analytics
             /// <summary>
             /// Tuple items, in order: label, summed amount, and the from and to values from Hit.
             /// </summary>
-            public Dictionary<string, ValueTuple<string, double, string, string>> Top = new Dictionary<string, ValueTuple<string, double, string, string>>(StringComparer.Ordinal);
+            public Dictionary<string, (string Nm, double Amt, string From, string To)> Top = new Dictionary<string, ValueTuple<string, double, string, string>>(StringComparer.Ordinal);
             public double D, D2, D3;
 
             /// <summary>

@@ -11,7 +11,7 @@ namespace Visual.Analytics
     public static partial class AiSkillData
     {
         // -------------------------------------------- SQL בניין ---
-        public static async Task<TreeSrc> Load(string connStr, Ctx c, bool links)
+        private static async Task<TreeSrc> Load(string connStr, Ctx c, bool links)
         {
             var o = new TreeSrc();
             var nodes = o.Nodes;
@@ -34,7 +34,7 @@ namespace Visual.Analytics
                     hasCf = Convert.ToInt32(await cmFmt.ExecuteScalarAsync().ConfigureAwait(false)) == 1;
 
                 string sql = "SELECT AID, ISNULL(PAID,0) PAID, ISNULL(ANo,'') ANo, ISNULL(ANa,'') ANa, ISNULL(ENa,'') ENa, "
-                    + "ISNULL(Alvl,0) Alvl, ISNULL(AType,0) AType, ISNULL(FAID1,0) FAID1, ISNULL(AStyle,3) AStyle, "
+                    + "ISNULL(Alvl,0) Alvl, ISNULL(AType,0) AType, ISNULL(FAID1,0) FAID1, NULLIF(ISNULL(AStyle,3),3) AStyle, "
                     + (hasCf ? "ISNULL(CashFlow,0)" : "0") + " CF "
                     + "FROM tblAccounts";
                 using (var cm = new SqlCommand(sql, cn)
@@ -56,8 +56,9 @@ namespace Visual.Analytics
                             Atype = I(r, "AType"),
                             Faid1 = I(r, "FAID1"),
                             Cf = I(r, "CF"),
-                            Style = I(r, "AStyle")
+                            Style = r.IsDBNull(r.GetOrdinal("AStyle")) ? (int?)null : I(r, "AStyle")
                         };
+                        n.Name = c.Ar ? (n.Ar != "" ? n.Ar : n.En) : (n.En != "" ? n.En : n.Ar);
                         // N is the normalized Arabic name followed by the normalized English name,
                         // used as one search string.
                         n.N = FinAnalysisData.NormAr(n.Ar) + FinAnalysisData.NormAr(n.En);

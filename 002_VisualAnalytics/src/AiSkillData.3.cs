@@ -60,8 +60,8 @@ namespace Visual.Analytics
         static AiSkSuggest SuggestFor(Ctx c, SkillDef d, AiSkRun run, List<KeyValuePair<string, AiSkillStore.Verdict>> vl,
             List<AiSkFinding> mine)
         {
-            int nOk = vl.Count(x => x.Value == AiSkillStore.Verdict.Ok);
-            int nWr = vl.Count(x => x.Value == AiSkillStore.Verdict.Wrong);
+            int nOk = vl.Count(x => x.Value.V == 1);
+            int nWr = vl.Count(x => x.Value.V == 3);
             // Recommends switching the skill off only with at least five "wrong" ratings and three
             // times more than useful ones plus one. With 0 useful, 5 wrong is needed; with 2
             // useful, 9 wrong.
@@ -69,12 +69,12 @@ namespace Visual.Analytics
                 return new AiSkSuggest { Kind = "off",
                     Text = c.L("قيّمتم " + nWr + " من ملاحظاتها «خطأ» مقابل " + nOk + " «مفيدة»: راجعوا حدودها أو أوقفوها.",
                                "You rated " + nWr + " of its findings wrong against " + nOk + " useful: review its limits or disable it.") };
-            var p = run.Params.FirstOrDefault(x => x.Key == d.ParamKey);
+            var p = run.Params.FirstOrDefault(x => x.Key == d.ImpParam);
             if (p == null) return null;
             // Each verdict key is parsed as an invariant-culture number. A key that is not numeric
             // throws FormatException here.
-            var niI = vl.Where(x => x.Value == AiSkillStore.Verdict.NotImportant).Select(x => double.Parse(x.Key, CultureInfo.InvariantCulture)).ToList();
-            var usefulI = vl.Where(x => x.Value == AiSkillStore.Verdict.Ok).Select(x => double.Parse(x.Key, CultureInfo.InvariantCulture)).ToList();
+            var niI = vl.Where(x => x.Value.V == 2).Select(x => double.Parse(x.Key, CultureInfo.InvariantCulture)).ToList();
+            var usefulI = vl.Where(x => x.Value.V == 1).Select(x => double.Parse(x.Key, CultureInfo.InvariantCulture)).ToList();
             // A raise needs at least three "not important" ratings and more of them than "useful"
             // ones.
             if (niI.Count < 3 || niI.Count <= usefulI.Count) return null;   // لا دليل يبرّر رفع الحدّ

@@ -135,7 +135,7 @@ namespace Visual.Analytics
             bool withEmp = param("emp") >= 0.5;
             bool withPl = param("pl") >= 0.5;
 
-            TreeSrc src = await TreeLoadAsync(ctx, connStr, false).ConfigureAwait(false);
+            TreeSrc src = await Load(connStr, ctx, false).ConfigureAwait(false);
             List<TNode> roots = TLink(src.Nodes);
 
             Action<TNode, TNode, char, bool, TNode, bool> walk = null;
@@ -363,7 +363,7 @@ namespace Visual.Analytics
         /// <summary>
         /// Ordinal, case-sensitive substring test. An empty word list gives false.
         /// </summary>
-        private static bool Has(string n, string[] words)
+        private static bool Has(string n, params string[] words)
         {
             foreach (string word in words)
                 if (n.IndexOf(word, StringComparison.Ordinal) >= 0) return true;

@@ -25,7 +25,7 @@ namespace Visual.Analytics
             bool links = p("links") >= 0.5;
             // links is passed to the load so the extra link data is read only when it will be
             // checked.
-            TreeSrc src = await TreeLoadAsync(c, connStr, links).ConfigureAwait(false);
+            TreeSrc src = await Load(connStr, c, links).ConfigureAwait(false);
             Dictionary<int, TNode> nodes = src.Nodes;
             Dictionary<int, TFinal> finals = src.Finals;
             Dictionary<int, int> card = src.Card;

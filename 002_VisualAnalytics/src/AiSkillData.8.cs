@@ -64,7 +64,7 @@ namespace Visual.Analytics
                 {
                     Sev = items.Any(f => f.Sev == "bad") ? "bad" : items.Any(f => f.Sev == "warn") ? "warn" : "info",
                     Title = c.L(s.Ar, s.En), Text = c.L(s.TAr, s.TEn),
-                    Count = items.Sum(f => f.Count),
+                    Count = items.Sum(f => o.Units.TryGetValue(f.ItemKey, out var u) ? u : 1),
                     Impact = Math.Round(items.Sum(f => Math.Abs(f.Impact)), 2)
                 });
             }

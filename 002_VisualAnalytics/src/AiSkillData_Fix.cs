@@ -22,18 +22,6 @@ namespace Visual.Analytics
 // =====================================================================
 public static partial class AiSkillData
 {
-    class FxNode
-    {
-        public int Aid, Paid, Lvl, Faid, Type;
-        public string RawNo, No, Ar, En, N;            // N: الاسم بعد التطبيع للمطابقة
-        public FxNode Parent;
-        public readonly List<FxNode> Kids = new List<FxNode>();
-    }
-    class FxFinal
-    {
-        public int Id, Type;
-        public string No, Ar, En;
-    }
 
     // ــــــــــــ معاينة تغيير الأب ـــــــــــ
     static FxPlan FxBuild(SqlConnection conn, SqlTransaction tran, AiSkFixReq q, bool ar)
@@ -408,7 +396,7 @@ public static partial class AiSkillData
         }
     }
 
-    static string StyleName(Ctx c, int st)
+    static string StyleName(Ctx c, int? st)
     {
         switch (st) { case 1: return c.L("مدين", "Debit"); case 2: return c.L("دائن", "Credit"); case 4: return c.L("موقوف", "Stopped"); default: return c.L("مدين / دائن", "Debit / credit"); }
     }

@@ -74,7 +74,7 @@ namespace Visual.Analytics
                 var rev = new Dictionary<int, int>();
                 foreach (var a in cx.Accs.Values)
                 {
-                    if (a.Atype == (int)EAccType.Group) continue;
+                    if (a.Atype == 32) continue;
                     string cat = ExpCat(cx, a.Aid, req.WithDirect, mapOpex);
                     if (cat != null) cats[a.Aid] = cat;
                     string code = AutoCode(cx, a.Aid);

@@ -195,7 +195,7 @@ namespace Visual.Analytics
             public Dictionary<int, Acc> Accs;
             public Dictionary<int, List<int>> Kids;
             public Dictionary<int, int> SecOf;
-            public List<(string, string, int)> CtrHomes;
+            public List<(string nn, string code, int lvl)> CtrHomes;
             public bool CogsFromInv;
             public Dictionary<string, (double, double)> InvByMonth;
             public Dictionary<DateTime, double> StockMemo = new Dictionary<DateTime, double>();

@@ -233,7 +233,7 @@ namespace Visual.Analytics
         }
 
         /// <summary>مبيعات الفواتير (النوعان 22 و23: صافي الفواتير بعد الخصم × سعر الصرف، والفواتير المردودة بإشارة سالبة). بيئة لا تحوي هذا الجدول تُعاد دون خطأ بالقيمة غير المتاحة.</summary>
-        private static async Task<(bool ok, double ns, double profit)> InvoiceSalesAsync(SqlConnection conn, AnaCtx c, DateTime from, DateTime to)
+        private static async Task<(bool ok, double sales, double profit)> InvoiceSalesAsync(SqlConnection conn, AnaCtx c, DateTime from, DateTime to)
         {
             try
             {

@@ -111,7 +111,7 @@ namespace Visual.Analytics
         private static string MaTypesTxt(IEnumerable<KeyValuePair<int, int>> byType, bool ar) =>
             string.Join(ar ? "، " : ", ", byType.Where(x => x.Value > 0).OrderBy(x => MaOrd(x.Key)).Select(x => RecTypeName(x.Key, ar) + " " + N0(x.Value)));
 
-        private static async Task<MaCols> MaColsAsync(SqlConnection conn, SqlTransaction tran)
+        private static async Task<MaCols> MaColsAsync(SqlConnection conn, SqlTransaction tran = null)
         {
             HashSet<string> Set() => new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var x = new MaCols { Mm = Set(), Mats = Set(), Si = Set(), Bi = Set() };

@@ -39,7 +39,6 @@ namespace Visual.Analytics
         static readonly HashSet<string> EntityKinds = new HashSet<string> { "customer", "item", "user", "delegate", "branch" };
         static readonly int[] MaSaleTypes = { 22, 23 };
         static readonly int[] MaBuyTypes = { 20, 21 };
-        static readonly string[] ExplainDims = { "branch", "delegate", "user", "customer", "group", "item", "paykind" };
 
         /// Shared context for one model build.
         sealed class Ctx
@@ -216,7 +215,7 @@ namespace Visual.Analytics
             public string Types;
         }
 
-        sealed class MaFxRow { public int Vid, Iid, IType, Mid, Opt2, MOpt2, Branch; public string No = ""; public bool HasInv, Posted, Deleted, Locked; }
+        sealed class MaFxRow { public int Vid, Iid, IType, Mid, Opt2, MOpt2, Branch, Must, Pay, Lines; public string No = "", OpDate = ""; public bool HasInv, Posted, Deleted, Locked; }
 
         /// Cut-offs captured while building the settled findings, for the plain-text ones.
         sealed class AnoCtx { public double SetNet, SetGross, AvgBasket, StdBasket; public int SaleInv; }

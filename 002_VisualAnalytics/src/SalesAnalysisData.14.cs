@@ -270,7 +270,7 @@ namespace Visual.Analytics
                 // notes before they are returned.
                 foreach (var n in res.Open.Concat(res.Conv)) n.Invoices = n.Invoices ?? new System.Collections.Generic.List<LormetroAnaDNoteInv>();
 
-                Action<string, string> say = (sev, txt) => res.Insights.Add(new Insight { Severity = sev, Text = txt });
+                Action<string, string> say = (sev, txt) => res.Findings.Add(new LormetroAnaFinding { Sev = sev, Text = txt });
                 if (notes.Count == 0) say("info", ctx.L("لا أوامر تسليم في الفترة.", "No delivery orders in the period."));
                 else
                 {

@@ -17,7 +17,7 @@ namespace Visual.Analytics
         #region أدوات
 
         /// <summary>بنود مجمّعة بحسب مفتاح من الفاتورة أو بحسب مجموعة المادة، مرتّبة بالصافي تنازلياً</summary>
-        private static List<LormetroAnaDim> Dims(Model m, Func<Inv,int> key, Func<Inv,string> name, int? take, LormetroAnaSummary s, Func<LormetroAnaItem,LormetroAnaItem> a, bool byGroup)
+        private static List<LormetroAnaDim> Dims(Model m, Func<Inv,int> key, Func<Inv,string> name, int? take, LormetroAnaSummary s, Func<LormetroAnaItem,LormetroAnaItem> a, bool byGroup = false)
         {
             Ctx c = m.C;
             var list = new List<LormetroAnaDim>();

@@ -8,8 +8,6 @@ namespace Visual.Analytics
 {
     public static partial class SalesAnalysisData
     {
-        const double RecEps = 0.005; // فروق التقريب دون هالة لا تُفسَّر
-        const int ExplainRowsTop = 15;
         static readonly string[] ExplainDims = { "branch", "delegate", "user", "customer", "group", "item", "paykind", "month", "day", "dow", "hour", "band" };
 
         /// <summary>تفسير فرق الصافي بين الفترة ومثيلتها بفك البُعد موضع النقر إلى الأبعاد الأخرى —
