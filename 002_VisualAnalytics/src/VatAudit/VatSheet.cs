@@ -245,8 +245,13 @@ namespace Visual.Analytics.VatAudit
             string s = new string((name ?? "").Where(c => "[]:*?/\\".IndexOf(c) < 0).ToArray()).Trim();
             if (s.Length == 0) s = "Sheet" + n;
             if (s.Length > 31) s = s.Substring(0, 31);
-            for (int k = 2; !used.Add(s); k++) s = s.Substring(0, Math.Min(s.Length, 31 - 1 - k.ToString(CultureInfo.InvariantCulture).Length)) + "~" + k.ToString(CultureInfo.InvariantCulture);
-            return s;
+            string unique = s;
+            for (int k = 2; !used.Add(unique); k++)
+            {
+                string tail = "~" + k.ToString(CultureInfo.InvariantCulture);
+                unique = s.Substring(0, Math.Min(s.Length, 31 - tail.Length)) + tail;
+            }
+            return unique;
         }
 
         static XElement Worksheet(Sheet sheet)

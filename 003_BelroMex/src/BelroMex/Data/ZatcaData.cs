@@ -23,9 +23,9 @@ namespace BelroMex.Data
     public static class ZatcaData
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        /// <summary>Face 208 settings: 96 = 1 turns simulation on, 97 = 1 turns it off (97 wins a tie);
+        /// <summary>Face 208 settings: 97 = 1 turns simulation off (96 = 1 turns it on, which is also the default);
         /// the API address of production and of simulation, the certificate (CSID token) and its secret.</summary>
-        public const int NoSimOn = 96, NoSimOff = 97, NoApiUrl = 101, NoSimApiUrl = 102, NoCertificate = 103, NoSecret = 104;
+        public const int NoSimOff = 97, NoApiUrl = 101, NoSimApiUrl = 102, NoCertificate = 103, NoSecret = 104;
 
         public sealed class EnvInfo
         {
@@ -64,9 +64,8 @@ namespace BelroMex.Data
 
         private static EnvInfo EnvOf(Dictionary<int, string> d)
         {
-            int sim = 1;
-            if (Get(d, NoSimOn) == "1") sim = 1;
-            if (Get(d, NoSimOff) == "1") sim = 0;
+            // Simulation is the default, as for a new session; only 97 = 1 turns it off.
+            int sim = Get(d, NoSimOff) == "1" ? 0 : 1;
             return new EnvInfo { Env = sim == 1 ? "simulation" : "production", IsSimulation = sim, SessionSimulation = sim == 1, HasCertificate = Get(d, NoCertificate).Length > 0 };
         }
 
