@@ -170,7 +170,7 @@ namespace BelroMex.Data
                 {
                     cmd.Parameters.AddWithValue("@k", key);
                     var v = cmd.ExecuteScalar();
-                    var text = v == null || v == System.DBNull.Value ? "" : System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture).Trim();
+                    var text = v == null || v == DBNull.Value ? "" : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture).Trim();
                     return text.Length > 0 ? text : defaultValue;
                 }
             }
