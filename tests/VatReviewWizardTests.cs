@@ -31,6 +31,17 @@ public class VatAuditReviewTests
     }
 
     [Fact]
+    public void AMarkStaysFreshOnAnAmountWithAThirdDecimal()
+    {
+        // Save stores 12.345 as 12.35.
+        var marks = new Dictionary<string, VatReviewMark> { { "4:s:1:1", new VatReviewMark { Key = "4:s:1:1", Status = 1, Amount = 12.35m } } };
+        var rows = new List<SnapChangeRow> { Row(1, 12.345m) };
+        VatAuditReview.Annotate(rows, marks, false);
+        Assert.False(rows[0].RvStale);
+        Assert.Equal("Reviewed", rows[0].RvText);
+    }
+
+    [Fact]
     public void CapSourcesAndStatusNames()
     {
         bool capped = true;

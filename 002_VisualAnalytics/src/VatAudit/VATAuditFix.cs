@@ -235,7 +235,7 @@ CREATE TABLE dbo.tblVatAuditLog(
         {
             var byInv = AcceptedByInv(cs, iids, allowedTrns);
             List<string> errors;
-            return ApplyHeaders(cs, iids.Where(byInv.ContainsKey), user, via, out errors);
+            return ApplyHeaders(cs, iids.Where(i => byInv.ContainsKey(i) && byInv[i].Any(a => a.Accepted)), user, via, out errors);
         }
 
         /// <summary>

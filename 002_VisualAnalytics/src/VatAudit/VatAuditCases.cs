@@ -250,8 +250,8 @@ namespace Visual.Analytics.VatAudit {
             public int Kept { get; set; }
         }
 
-        /// <summary>Stores an uploaded file through Add, keeps the mapping detected for it unless the case
-        /// already has one, and drops the other cases older than keepDays.</summary>
+        /// <summary>Stores an uploaded file through Add and drops the other cases older than keepDays. The
+        /// detected mapping is not stored: a stored Map marks a reconciled case, and only SaveRecon writes it.</summary>
         public static UploadResult Upload(string cs, string fileName, FileMapping map, byte[] data, string via, int keepDays, string user)
         {
             var res = new UploadResult { Kept = keepDays };
@@ -262,11 +262,9 @@ namespace Visual.Analytics.VatAudit {
                 using (var cn = new SqlConnection(cs))
                 {
                     cn.Open();
-                    using (var c = new SqlCommand("UPDATE dbo." + Table + " SET Map = @m WHERE Id = @id AND Map IS NULL; " +
-                        "DELETE dbo." + Table + " WHERE Id <> @id AND CreatedAt < DATEADD(day, -@k, GETDATE())", cn) { CommandTimeout = 120 })
+                    using (var c = new SqlCommand("DELETE dbo." + Table + " WHERE Id <> @id AND CreatedAt < DATEADD(day, -@k, GETDATE())", cn) { CommandTimeout = 120 })
                     {
                         c.Parameters.AddWithValue("@id", res.Id);
-                        c.Parameters.AddWithValue("@m", MapText(map));
                         c.Parameters.AddWithValue("@k", keepDays);
                         c.ExecuteNonQuery();
                     }

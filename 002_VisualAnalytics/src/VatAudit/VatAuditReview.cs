@@ -17,8 +17,6 @@ namespace Visual.Analytics.VatAudit
         public const int MaxNote = 500;
         /// <summary>chk check rows, icv invoice-counter groups, ent entries, itm items, buy purchases, snp snapshot changes.</summary>
         public static readonly string[] Sources = { "chk", "icv", "ent", "itm", "buy", "snp" };
-        /// <summary>Half a cent: a smaller change of amount keeps the answer.</summary>
-        private const decimal Eps = 0.005m;
 
         public static bool IsSource(string src) { return src != null && Sources.Contains(src); }
 
@@ -106,7 +104,8 @@ namespace Visual.Analytics.VatAudit
                     continue;
                 }
                 row.Rv = m.Status;
-                row.RvStale = Math.Abs(row.RvAmount - m.Amount) >= Eps;
+                // Save stores the amount rounded to 2 places; the row's amount is compared the same way.
+                row.RvStale = Math.Round(row.RvAmount, 2, MidpointRounding.AwayFromZero) != m.Amount;
                 row.RvNote = m.Note; row.RvBy = m.User;
                 row.RvDate = m.Date.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
                 row.RvText = StatusName(m.Status, row.RvStale, ar);

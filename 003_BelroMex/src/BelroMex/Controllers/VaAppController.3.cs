@@ -165,15 +165,7 @@ namespace BelroMex.Controllers
         [HttpPost]
         public Task<ActionResult> SnapData(int id, string year = null)
         {
-            return Run("SnapData", false, true, async (s, c, ar) =>
-            {
-                var tg = await TargetAsync(s, c, year, ar).ConfigureAwait(false);
-                if (tg.Error != null) return Json(new { ok = false, error = tg.Error });
-                var sn = await Task.Run(() => Visual.Analytics.VatAudit.VatAuditSnap.Compare(tg.Cs, id, ar)).ConfigureAwait(false);
-                // A null result from Compare means the snapshot id is not there.
-                if (sn == null) return Json(new { ok = false, error = ar ? "اللقطة غير موجودة. حدّث القائمة." : "The snapshot does not exist. Refresh the list." });
-                return Json(new { ok = true, admin = s.IsAdmin, snap = sn });
-            }, false, null, null);
+            return Run("SnapData", false, true, (s, c, ar) => CompareSnapCoreAsync(year, id, s, c, ar), false, null, null);
         }
 
         [HttpPost]

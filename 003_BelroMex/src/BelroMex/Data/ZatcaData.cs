@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Visual.Analytics.VatAudit;
@@ -101,20 +104,32 @@ namespace BelroMex.Data
             foreach (var i in issues) (i.Sev == 1 ? res.Errors : res.Warnings).Add(i.Text);
         }
 
-        /// <summary>The pre-upload checks of one invoice; Status is its form (1 standard, 2 simplified).</summary>
+        /// <summary>The invoice's head, check and lines as the upload reads them: the invoice among its day's
+        /// invoices, with the seller's issues and its own added to res. Null when it is not a sale or a return.</summary>
+        private static async Task<Tuple<Tuple<int, DateTime, Guid>, PreInvoice, PreRaw>> CheckAsync(SqlConnection cn, string cs, int iid, bool ar, UploadResult res)
+        {
+            var head = await HeadAsync(cn, iid).ConfigureAwait(false);
+            if (head == null) return null;
+            List<PreIssue> seller = null; List<PreRaw> raws = null;
+            var all = await Task.Run(() => VatPreCheck.Period(cs, head.Item2.Date, head.Item2.Date.AddDays(1), 0.05m, DateTime.Now, ar, out seller, out raws)).ConfigureAwait(false);
+            int k = raws.FindIndex(x => x.Iid == iid && x.Tp == head.Item1);
+            if (k < 0) return null;
+            Issues(res, seller.Concat(all[k].Issues));
+            return Tuple.Create(head, all[k], raws[k]);
+        }
+
+        /// <summary>The pre-upload checks of one invoice, the same that stop its upload; Status is its form (1 standard, 2 simplified).</summary>
         public static async Task<UploadResult> CheckInvoiceAsync(string cs, int iid, bool ar)
         {
-            Tuple<int, DateTime, Guid> head;
+            var res = new UploadResult();
             using (var cn = new SqlConnection(cs))
             {
                 await cn.OpenAsync().ConfigureAwait(false);
-                head = await HeadAsync(cn, iid).ConfigureAwait(false);
+                var got = await CheckAsync(cn, cs, iid, ar, res).ConfigureAwait(false);
+                if (got == null) return NotFound(ar);
+                res.Status = got.Item2.Form.ToString(Inv);
             }
-            if (head == null) return NotFound(ar);
-            var p = await Task.Run(() => VatPreCheck.RunKeys(cs, new[] { new KeyValuePair<int, int>(head.Item1, iid) }, 0.05m, DateTime.Now, ar).FirstOrDefault()).ConfigureAwait(false);
-            if (p == null) return NotFound(ar);
-            var res = new UploadResult { Ok = p.Errors == 0, Status = p.Form.ToString(Inv) };
-            Issues(res, p.Issues);
+            res.Ok = res.Errors.Count == 0;
             res.Message = res.Ok ? (ar ? "الفاتورة جاهزة للرفع." : "The invoice is ready to upload.")
                                  : (ar ? "في الفاتورة أخطاء تمنع رفعها." : "The invoice has errors that stop its upload.");
             return res;
@@ -127,13 +142,9 @@ namespace BelroMex.Data
             using (var cn = new SqlConnection(cs))
             {
                 await cn.OpenAsync().ConfigureAwait(false);
-                var head = await HeadAsync(cn, iid).ConfigureAwait(false);
-                if (head == null) return NotFound(ar);
-                List<PreIssue> seller = null; List<PreRaw> raws = null;
-                var all = await Task.Run(() => VatPreCheck.Period(cs, head.Item2.Date, head.Item2.Date.AddDays(1), 0.05m, DateTime.Now, ar, out seller, out raws)).ConfigureAwait(false);
-                int k = raws.FindIndex(x => x.Iid == iid && x.Tp == head.Item1);
-                if (k < 0) return NotFound(ar);
-                Issues(res, seller.Concat(all[k].Issues));
+                var got = await CheckAsync(cn, cs, iid, ar, res).ConfigureAwait(false);
+                if (got == null) return NotFound(ar);
+                PreInvoice p = got.Item2; PreRaw raw = got.Item3; Guid uuid = got.Item1.Item3;
                 if (res.Errors.Count > 0)
                 {
                     res.Message = ar ? "لم تُرسل: عالج أخطاء الفاتورة أولاً." : "Not sent: fix the invoice's errors first.";
@@ -147,19 +158,40 @@ namespace BelroMex.Data
                     return res;
                 }
                 string archive = simulation ? "tblVatInfoSimulation" : "tblVatInfo";
+                bool hasTp, hasQr, hasNote;
+                // Checked as the upload list's accepted-keys query checks the archive, before anything is sent,
+                // so that an accepted invoice is always recorded.
+                using (var cmd = new SqlCommand("SELECT OBJECT_ID('dbo." + archive + "','U'), COL_LENGTH('dbo." + archive + "', 'InvTp'), COL_LENGTH('dbo." + archive + "', 'InvQrCode'), COL_LENGTH('dbo.tblSaleInvoice', 'Note')", cn))
+                using (var r = await cmd.ExecuteReaderAsync().ConfigureAwait(false))
+                {
+                    await r.ReadAsync().ConfigureAwait(false);
+                    if (r[0] is DBNull)
+                    {
+                        res.Message = ar ? "لم تُرسل: جدول أرشيف الرفع " + archive + " غير موجود في القاعدة." : "Not sent: the upload archive " + archive + " is not in the database.";
+                        return res;
+                    }
+                    hasTp = !(r[1] is DBNull);
+                    hasQr = !(r[2] is DBNull);
+                    hasNote = !(r[3] is DBNull);
+                }
+                string note = "";
+                if (raw.Tp == 23 && hasNote)
+                    using (var cmd = new SqlCommand("SELECT ISNULL(CONVERT(nvarchar(1000), Note), '') FROM dbo.tblSaleInvoice WHERE IID = @id AND IType = 23", cn))
+                    {
+                        cmd.Parameters.AddWithValue("@id", iid);
+                        note = Convert.ToString(await cmd.ExecuteScalarAsync().ConfigureAwait(false), Inv);
+                    }
                 long icv; string pih;
                 using (var cmd = new SqlCommand("SELECT ISNULL(MAX(Id), 0) + 1, (SELECT TOP 1 CONVERT(varchar(max), InvXmlSign) FROM dbo." + archive + " ORDER BY Id DESC) FROM dbo." + archive, cn))
                 using (var r = await cmd.ExecuteReaderAsync().ConfigureAwait(false))
                 {
                     await r.ReadAsync().ConfigureAwait(false);
                     icv = Convert.ToInt64(r.GetValue(0), Inv);
-                    pih = Hash(Encoding.UTF8.GetBytes(r.IsDBNull(1) ? "0" : Unbase(r.GetString(1))));
+                    pih = Hash(r.IsDBNull(1) ? Encoding.UTF8.GetBytes("0") : Canonical(Unbase(r.GetString(1))));
                 }
-                var raw = raws[k];
-                string xml = Ubl(raw, all[k], SellerOf(set), head.Item3, icv, pih).ToString(SaveOptions.DisableFormatting);
-                byte[] bytes = Encoding.UTF8.GetBytes(xml);
-                bool standard = all[k].Form == 1;
-                string body, status, signed = xml;
+                byte[] bytes = Canonical(Ubl(raw, p, SellerOf(set), uuid, icv, pih, note).ToString(SaveOptions.DisableFormatting));
+                bool standard = p.Form == 1;
+                string body, status, signed = Encoding.UTF8.GetString(bytes), qr = null;
                 int code;
                 try
                 {
@@ -170,7 +202,7 @@ namespace BelroMex.Data
                         req.Headers.Add("Accept-Version", "V2");
                         req.Headers.Add("Accept-Language", ar ? "ar" : "en");
                         if (standard) req.Headers.Add("Clearance-Status", "1");
-                        req.Content = new StringContent(new JObject { ["invoiceHash"] = Hash(bytes), ["uuid"] = head.Item3.ToString(), ["invoice"] = Convert.ToBase64String(bytes) }.ToString(), Encoding.UTF8, "application/json");
+                        req.Content = new StringContent(new JObject { ["invoiceHash"] = Hash(bytes), ["uuid"] = uuid.ToString(), ["invoice"] = Convert.ToBase64String(bytes) }.ToString(), Encoding.UTF8, "application/json");
                         using (var resp = await http.SendAsync(req).ConfigureAwait(false))
                         {
                             code = (int)resp.StatusCode;
@@ -181,7 +213,7 @@ namespace BelroMex.Data
                     try { j = JObject.Parse(body); } catch (Exception) { }
                     status = (string)j?[standard ? "clearanceStatus" : "reportingStatus"] ?? "";
                     if (code == 409 && status.Length == 0) status = standard ? "CLEARED_SUCCESSFULLY_EARLIER" : "REPORTED_SUCCESSFULLY_EARLIER";
-                    if (j?["clearedInvoice"] != null) signed = Unbase((string)j["clearedInvoice"]);
+                    if (j?["clearedInvoice"] != null) { signed = Unbase((string)j["clearedInvoice"]); qr = Qr(signed); }
                     var vr = j?["validationResults"];
                     if (vr != null)
                     {
@@ -201,16 +233,19 @@ namespace BelroMex.Data
                 res.VatInvNum = res.Ok ? raw.Num : "";
                 res.Message = res.Ok ? (ar ? "قبلتها المنصة: " : "Accepted: ") + status
                                      : (ar ? "لم تقبلها المنصة: " : "Not accepted: ") + status + (res.Errors.Count > 0 ? " — " + res.Errors[0] : "");
-                await RecordAsync(cn, archive, simulation, raw, res, body, signed).ConfigureAwait(false);
+                await RecordAsync(cn, archive, simulation, hasTp, hasQr, raw, res, body, signed, qr).ConfigureAwait(false);
             }
             return res;
         }
 
-        private static async Task RecordAsync(SqlConnection cn, string archive, bool simulation, PreRaw raw, UploadResult res, string body, string signed)
+        /// <summary>Records the attempt in the archive, with the QR of a cleared invoice where the archive has InvQrCode.</summary>
+        private static async Task RecordAsync(SqlConnection cn, string archive, bool simulation, bool hasTp, bool hasQr, PreRaw raw, UploadResult res, string body, string signed, string qr)
         {
+            bool withQr = hasQr && !string.IsNullOrEmpty(qr);
             using (var tr = cn.BeginTransaction())
             {
-                using (var cmd = new SqlCommand("INSERT INTO dbo." + archive + " (InvId, InvTp, InvSendStatus, InvSendDate, InvMessage, InvSendResult, InvXmlSign) VALUES (@id, @tp, @st, GETDATE(), @m, @r, @x); " +
+                using (var cmd = new SqlCommand("INSERT INTO dbo." + archive + " (InvId, " + (hasTp ? "InvTp, " : "") + "InvSendStatus, InvSendDate, InvMessage, InvSendResult, InvXmlSign" + (withQr ? ", InvQrCode" : "") +
+                    ") VALUES (@id, " + (hasTp ? "@tp, " : "") + "@st, GETDATE(), @m, @r, @x" + (withQr ? ", @q" : "") + "); " +
                     "UPDATE dbo.tblSaleInvoice SET " + (simulation ? "ApiTest" : "ApiNumber") + " = @n" + (res.Ok ? ", ApiCode = @c, VatInvNum = @v" : "") + " WHERE IID = @id AND IType = @tp", cn, tr))
                 {
                     cmd.Parameters.AddWithValue("@id", raw.Iid);
@@ -222,6 +257,7 @@ namespace BelroMex.Data
                     cmd.Parameters.AddWithValue("@n", res.ApiNumber);
                     cmd.Parameters.AddWithValue("@c", VatAuditIndex.HeaderCode(res.Status));
                     cmd.Parameters.AddWithValue("@v", res.VatInvNum ?? "");
+                    if (withQr) cmd.Parameters.AddWithValue("@q", qr);
                     await cmd.ExecuteNonQueryAsync().ConfigureAwait(false);
                 }
                 tr.Commit();
@@ -234,7 +270,7 @@ namespace BelroMex.Data
             return new PreSeller { Name = Get(d, 1), Trn = Get(d, 3), Street = Get(d, 7), Building = Get(d, 14), District = Get(d, 16), City = Get(d, 17), Postal = Get(d, 18), Country = Get(d, 19) };
         }
 
-        private static string Hash(byte[] data) { using (var sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(data)); }
+        internal static string Hash(byte[] data) { using (var sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(data)); }
 
         private static string Unbase(string s)
         {
@@ -244,6 +280,38 @@ namespace BelroMex.Data
         static readonly XNamespace Ns = "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2";
         static readonly XNamespace Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
         static readonly XNamespace Cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
+        static readonly XNamespace Ext = "urn:oasis:names:specification:ubl:schema:xsd:CommonExtensionComponents-2";
+
+        private static bool IsQr(XElement e) { return e.Name == Cac + "AdditionalDocumentReference" && (string)e.Element(Cbc + "ID") == "QR"; }
+
+        /// <summary>
+        /// The invoice's canonical form (C14N), the bytes that are hashed and sent, without the parts the
+        /// authority adds to a cleared copy (ext:UBLExtensions, cac:Signature and the QR reference).
+        /// </summary>
+        internal static byte[] Canonical(string xml)
+        {
+            var d = XDocument.Parse(xml, LoadOptions.PreserveWhitespace);
+            d.Root.Elements().Where(e => e.Name == Ext + "UBLExtensions" || e.Name == Cac + "Signature" || IsQr(e)).Remove();
+            var x = new XmlDocument { PreserveWhitespace = true };
+            using (var rd = d.CreateReader()) x.Load(rd);
+            var c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(x);
+            using (var o = (Stream)c14n.GetOutput(typeof(Stream)))
+            using (var ms = new MemoryStream()) { o.CopyTo(ms); return ms.ToArray(); }
+        }
+
+        /// <summary>The QR that a cleared invoice carries, or null.</summary>
+        private static string Qr(string xml)
+        {
+            try { return (string)XDocument.Parse(xml).Root.Elements().FirstOrDefault(IsQr)?.Descendants(Cbc + "EmbeddedDocumentBinaryObject").FirstOrDefault(); }
+            catch (XmlException) { return null; }
+        }
+
+        private static XElement Category(string name, double rate)
+        {
+            return new XElement(Cac + name, new XElement(Cbc + "ID", rate > 0 ? "S" : "Z"), new XElement(Cbc + "Percent", rate.ToString("0.##", Inv)),
+                new XElement(Cac + "TaxScheme", new XElement(Cbc + "ID", "VAT")));
+        }
 
         private static XElement Amount(string name, double v) { return new XElement(Cbc + name, new XAttribute("currencyID", "SAR"), v.ToString("0.00", Inv)); }
 
@@ -260,29 +328,32 @@ namespace BelroMex.Data
         /// <summary>
         /// The invoice as UBL 2.1: a sale is type 388 and a return 381 with its original in the
         /// billing reference; name 0100000 is a standard invoice and 0200000 a simplified one. The
-        /// lines are read as the pre-upload check reads them, so the totals are its own.
+        /// lines are read as the pre-upload check reads them, so the totals are its own. A return
+        /// carries the reason for its issue: its note, else "Return of goods".
         /// </summary>
-        internal static XDocument Ubl(PreRaw r, PreInvoice p, PreSeller s, Guid uuid, long icv, string pih)
+        internal static XDocument Ubl(PreRaw r, PreInvoice p, PreSeller s, Guid uuid, long icv, string pih, string note)
         {
             // Prices are VAT-inclusive when that reading's tax is the closer to the booked tax.
             double boot = 0, disc = 0;
             Func<PreLine, double> after = l => l.Price - (l.Dis + l.Dis2 > 0 ? l.Price * (l.Dis + l.Dis2) / 100.0 : 0);
             foreach (var l in r.Lines) { boot += after(l) * l.Quant * l.Rate / 100.0; disc += after(l) * l.Quant * l.Rate / (100.0 + l.Rate); }
             bool incl = Math.Abs(disc - r.HeaderTax) < Math.Abs(boot - r.HeaderTax);
-            var lines = r.Lines.Select((l, i) =>
+            var rows = r.Lines.Select(l =>
             {
                 double unit = incl ? after(l) / (1.0 + l.Rate / 100.0) : after(l);
                 double net = Math.Round(l.Quant * unit, 2, MidpointRounding.AwayFromZero);
-                double tax = Math.Round(net * l.Rate / 100.0, 2, MidpointRounding.AwayFromZero);
-                return new XElement(Cac + "InvoiceLine", new XElement(Cbc + "ID", i + 1),
-                    new XElement(Cbc + "InvoicedQuantity", new XAttribute("unitCode", "PCE"), l.Quant.ToString("0.######", Inv)),
-                    Amount("LineExtensionAmount", net),
-                    new XElement(Cac + "TaxTotal", Amount("TaxAmount", tax), Amount("RoundingAmount", net + tax)),
-                    new XElement(Cac + "Item", new XElement(Cbc + "Name", l.Name),
-                        new XElement(Cac + "ClassifiedTaxCategory", new XElement(Cbc + "ID", l.Rate > 0 ? "S" : "Z"), new XElement(Cbc + "Percent", l.Rate.ToString("0.##", Inv)),
-                            new XElement(Cac + "TaxScheme", new XElement(Cbc + "ID", "VAT")))),
-                    new XElement(Cac + "Price", Amount("PriceAmount", Math.Round(unit, 2, MidpointRounding.AwayFromZero))));
+                return new { l, unit, net, tax = Math.Round(net * l.Rate / 100.0, 2, MidpointRounding.AwayFromZero) };
             }).ToList();
+            var lines = rows.Select((x, i) => new XElement(Cac + "InvoiceLine", new XElement(Cbc + "ID", i + 1),
+                    new XElement(Cbc + "InvoicedQuantity", new XAttribute("unitCode", "PCE"), x.l.Quant.ToString("0.######", Inv)),
+                    Amount("LineExtensionAmount", x.net),
+                    new XElement(Cac + "TaxTotal", Amount("TaxAmount", x.tax), Amount("RoundingAmount", x.net + x.tax)),
+                    new XElement(Cac + "Item", new XElement(Cbc + "Name", x.l.Name), Category("ClassifiedTaxCategory", x.l.Rate)),
+                    new XElement(Cac + "Price", Amount("PriceAmount", Math.Round(x.unit, 2, MidpointRounding.AwayFromZero))))).ToList();
+            // The VAT breakdown: one subtotal per rate of the lines, its tax worked out from its
+            // taxable amount, as the pre-upload check works out the tax that goes up.
+            var breakdown = rows.GroupBy(x => x.l.Rate).Select(g => new XElement(Cac + "TaxSubtotal", Amount("TaxableAmount", g.Sum(x => x.net)),
+                Amount("TaxAmount", Math.Round(g.Sum(x => x.net) * g.Key / 100.0, 2, MidpointRounding.AwayFromZero)), Category("TaxCategory", g.Key))).ToList();
             double net0 = (double)p.UploadNet, vat0 = (double)p.UploadTax;
             var doc = new XElement(Ns + "Invoice", new XAttribute(XNamespace.Xmlns + "cac", Cac), new XAttribute(XNamespace.Xmlns + "cbc", Cbc),
                 new XElement(Cbc + "ProfileID", "reporting:1.0"),
@@ -299,7 +370,9 @@ namespace BelroMex.Data
                     new XElement(Cac + "Attachment", new XElement(Cbc + "EmbeddedDocumentBinaryObject", new XAttribute("mimeCode", "text/plain"), pih))),
                 Party("AccountingSupplierParty", s.Name, s.Trn, s.Street, s.Building, s.District, s.City, s.Postal, s.Country),
                 Party("AccountingCustomerParty", r.CsName, r.CsTaxNum, r.VStreet, r.VBuildNo, r.VDistrict, r.VCity, r.VPoBox, "SA"),
-                new XElement(Cac + "TaxTotal", Amount("TaxAmount", vat0)),
+                r.Tp == 23 ? new XElement(Cac + "PaymentMeans", new XElement(Cbc + "PaymentMeansCode", "1"),
+                    new XElement(Cbc + "InstructionNote", string.IsNullOrWhiteSpace(note) ? "Return of goods" : note.Trim())) : null,
+                new XElement(Cac + "TaxTotal", Amount("TaxAmount", vat0), breakdown),
                 new XElement(Cac + "LegalMonetaryTotal", Amount("LineExtensionAmount", net0), Amount("TaxExclusiveAmount", net0),
                     Amount("TaxInclusiveAmount", net0 + vat0), Amount("PayableAmount", net0 + vat0)),
                 lines);
