@@ -112,6 +112,38 @@ public class AiSkillRulesTests
         Assert.False(AiSkillStore.IsDefinedKey("stk.dead"));
         Assert.False(AiSkillStore.IsDefinedKey(null));
     }
+
+    [Fact]
+    public void SuggestionRaisesTheLimitFromTheImpactsOfRatedItems()
+    {
+        var rated = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, AiSkillStore.Verdict>>();
+        foreach (var x in new[] { Tuple.Create("A123", 2, 20.0), Tuple.Create("A124", 2, 30.0), Tuple.Create("M45", 2, 40.0), Tuple.Create("M46", 2, 50.0), Tuple.Create("A9", 1, 80.0) })
+            rated.Add(new System.Collections.Generic.KeyValuePair<string, AiSkillStore.Verdict>(x.Item1, new AiSkillStore.Verdict { V = x.Item2, Impact = x.Item3 }));
+        var run = new AiSkRun();
+        run.Params.Add(new AiSkParam { Key = "min", Name = "Minimum", Value = 10, Max = 1000 });
+        var s = AiSkillData.SuggestFor(new AiSkillData.Ctx(), new AiSkillData.SkillDef { Key = "stk.dead" }, run, rated, new System.Collections.Generic.List<AiSkFinding>());
+        // The ceiling is 1.25 times the largest "not important" impact, 62.5, below the useful 80.
+        Assert.Equal("raise", s.Kind);
+        Assert.Equal(60, s.Value);
+        Assert.Equal(4, s.CoversNotImportant);
+    }
+
+    [Fact]
+    public void TreeStudyFindsDuplicateLeafAccountsAndEmptyMainAccountsOnly()
+    {
+        Func<int, int, string, int, AiSkillData.TNode> node = (aid, atype, name, mov) => new AiSkillData.TNode
+            { Aid = aid, Atype = atype, No = "11" + aid, En = name, Name = name, Visited = true, Mov = mov, SMov = mov, Bal = 10 * mov, SBal = 10 * mov };
+        var top = node(1, 2, "Customers", 0);
+        var live = new System.Collections.Generic.List<AiSkillData.TNode> { top, node(2, 1, "Ali", 3), node(3, 1, "Ali", 1), node(4, 1, "Idle", 0), node(5, 2, "Empty", 0) };
+        foreach (var leaf in live.Skip(1).Take(3)) { leaf.Parent = top; leaf.Paid = 1; top.Kids.Add(leaf); }
+        var o = new AiSkillData.TreeOut();
+        AiSkillData.TreeLinks(new AiSkillData.Ctx(), o, new AiSkillData.TreeSrc(), live, 0, false, true, "2026-03-31", k => null, "", "");
+        var dup = Assert.Single(o.Raws, r => r.Group == "K:dup");
+        Assert.StartsWith("2 accounts with the same name under «111 Customers», each with movements", dup.Text);
+        var empty = Assert.Single(o.Raws, r => r.Group == "K:emptymain");
+        Assert.Equal(1, o.Units[empty.Key]);
+        Assert.Equal("115 Empty", Assert.Single(empty.Facts).L);
+    }
 }
 
 public class BusinessSummaryTests

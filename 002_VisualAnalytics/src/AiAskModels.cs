@@ -53,7 +53,9 @@ namespace Visual.Analytics
             ReportAsync = () => report ?? (report = AiSkillData.AnalyseAsync(new AiSkRequest
             {
                 From = From, To = To, Branch = Branch,
-                AllowFinance = Perms.Fin, AllowCustomers = Perms.Cust, AllowStock = Perms.Stock, AllowProfit = Perms.Profit
+                AllowFinance = Perms.Fin, AllowCustomers = Perms.Cust, AllowStock = Perms.Stock, AllowProfit = Perms.Profit,
+                // The assistant's tools only read: no run is tracked.
+                NoTrack = true
             }, Ar, ConnStr));
             StockAsync = () => stock ?? (stock = StockAnalysisData.PortfolioAsync(new StkAnaRequest { From = From, To = To, Branch = Branch }, Ar, Perms.Profit, ConnStr));
             CustAsync = () => cust ?? (cust = CustomerAnalysisData.PortfolioAsync(new CustAnaRequest { From = From, To = To, Branch = Branch }, Ar, Perms.Profit, ConnStr));

@@ -118,8 +118,12 @@ namespace Visual.Analytics
                 + (await HasColumnAsync(conn, "tblMatMoves", "IsDelete").ConfigureAwait(false) ? " AND ISNULL(m.IsDelete,0) = 0" : "")
                 + (branch > 0 && await HasColumnAsync(conn, "tblMatMoves", "BranchID").ConfigureAwait(false) ? " AND m.BranchID = @b" : "");
             bool profit = await HasColumnAsync(conn, "tblMatMoves", "RowProfit").ConfigureAwait(false);
-            // The net unit price after both discount percentages, as the invoice lines carry it.
-            const string unit = "ISNULL(m.Price,0) * (1 - (ISNULL(m.Dis,0) + ISNULL(m.Dis2,0)) / 100.0)";
+            // The net unit price after both discount percentages, as the invoice lines carry it. A
+            // purchase is priced as the last purchase price it is compared with: LPrice, without
+            // ignored lines, where those columns exist.
+            bool lprice = await HasColumnAsync(conn, "tblMatMoves", "LPrice").ConfigureAwait(false);
+            bool ignore = await HasColumnAsync(conn, "tblMatMoves", "IIgnore").ConfigureAwait(false);
+            string unit = "ISNULL(" + (lprice ? "CASE WHEN m.IType = 20 THEN m.LPrice ELSE m.Price END" : "m.Price") + ",0) * (1 - (ISNULL(m.Dis,0) + ISNULL(m.Dis2,0)) / 100.0)";
             Func<string, SqlCommand> cmd = sql =>
             {
                 var c = new SqlCommand(sql, conn) { CommandTimeout = 300 };
@@ -133,7 +137,8 @@ namespace Visual.Analytics
             var days = new Dictionary<int, List<DateTime>>();
             var months = new Dictionary<int, SortedDictionary<DateTime, double[]>>();
             using (var c = cmd("SELECT m.MID, m.IType, DATEADD(day, DATEDIFF(day, 0, m.VDate), 0) AS D, " + unit + " AS P, ISNULL(m.Quant,0) AS Q, "
-                + (profit ? "ISNULL(m.RowProfit,0)" : "0") + " AS Pr" + where + " AND m.IType IN (20,22,23) ORDER BY m.VDate"))
+                + (profit ? "ISNULL(m.RowProfit,0)" : "0") + " AS Pr" + where + " AND m.IType IN (20,22,23)"
+                + (ignore ? " AND (m.IType <> 20 OR ISNULL(m.IIgnore,0) = 0)" : "") + " ORDER BY m.VDate"))
             using (var r = await c.ExecuteReaderAsync().ConfigureAwait(false))
                 while (await r.ReadAsync().ConfigureAwait(false))
                 {

@@ -45,7 +45,7 @@ namespace Visual.Analytics
             public List<ParamDef> Params = new List<ParamDef>();
         }
 
-        private sealed class Raw
+        internal sealed class Raw
         {
             public string Sev;
             public string Subject;
@@ -60,7 +60,7 @@ namespace Visual.Analytics
             public List<AiSkFact> Facts = new List<AiSkFact>();
         }
 
-        private sealed class Ctx
+        internal sealed class Ctx
         {
             public bool Ar;
             public DateTime From, To, To1;
@@ -139,7 +139,7 @@ namespace Visual.Analytics
             public bool Dr;
         }
 
-        private sealed class TNode
+        internal sealed class TNode
         {
             public int Aid, Paid, Alvl, Atype, Faid1, Cf;
             /// <summary>
@@ -159,8 +159,8 @@ namespace Visual.Analytics
             /// <summary>The nature declared on the card: 1 debit, 2 credit, 4 stopped; null when none (either side).</summary>
             public int? Style;
             public bool Stopped { get { return this.Style == 4; } }
-            /// <summary>0 a sub account, 1 a main account.</summary>
-            public int Type { get { return this.Main ? 1 : 0; } }
+            /// <summary>1 an account of the tree, sub or main; 0 any other row (a group of the closing tree, a missing account).</summary>
+            public int Type { get { return this.Checkable ? 1 : 0; } }
             /// <summary>The name in the report's language.</summary>
             public string Name = "";
             public bool Orphan, FParent, Visited, Aggr, StockLine, ClearLine, CapLine;
@@ -182,7 +182,7 @@ namespace Visual.Analytics
             public bool PGroup;
         }
 
-        private sealed class TFinal
+        internal sealed class TFinal
         {
             public string No, Ar, En;
             public int Type;
@@ -202,7 +202,7 @@ namespace Visual.Analytics
             }
         }
 
-        private sealed class TreeOut
+        internal sealed class TreeOut
         {
             public int Accounts;
             public List<Raw> Raws = new List<Raw>();
@@ -218,7 +218,7 @@ namespace Visual.Analytics
             public Dictionary<int, double> Moving = new Dictionary<int, double>();
         }
 
-        private sealed class TreeSrc
+        internal sealed class TreeSrc
         {
             public Dictionary<int, TNode> Nodes = new Dictionary<int, TNode>();
             public Dictionary<int, TFinal> Finals = new Dictionary<int, TFinal>();
@@ -232,14 +232,14 @@ namespace Visual.Analytics
             public List<TRole> Roles = new List<TRole>();
         }
 
-        private sealed class TCard
+        internal sealed class TCard
         {
             public int Mid, Type, Aid;
             public string No = "";
             public string Name = "";
         }
 
-        private sealed class TRole
+        internal sealed class TRole
         {
             public int Tp, Zprid, Aid, Docs, Hits;
             /// <summary>The book's option: its document kind (ZPRID) within the type.</summary>

@@ -57,7 +57,7 @@ namespace Visual.Analytics
         }
 
         // اقتراح لمهارة واحدة بحسب تقييمات المستخدم لملاحظاتها.
-        static AiSkSuggest SuggestFor(Ctx c, SkillDef d, AiSkRun run, List<KeyValuePair<string, AiSkillStore.Verdict>> vl,
+        internal static AiSkSuggest SuggestFor(Ctx c, SkillDef d, AiSkRun run, List<KeyValuePair<string, AiSkillStore.Verdict>> vl,
             List<AiSkFinding> mine)
         {
             int nOk = vl.Count(x => x.Value.V == 1);
@@ -71,10 +71,9 @@ namespace Visual.Analytics
                                "You rated " + nWr + " of its findings wrong against " + nOk + " useful: review its limits or disable it.") };
             var p = run.Params.FirstOrDefault(x => x.Key == d.ImpParam);
             if (p == null) return null;
-            // Each verdict key is parsed as an invariant-culture number. A key that is not numeric
-            // throws FormatException here.
-            var niI = vl.Where(x => x.Value.V == 2).Select(x => double.Parse(x.Key, CultureInfo.InvariantCulture)).ToList();
-            var usefulI = vl.Where(x => x.Value.V == 1).Select(x => double.Parse(x.Key, CultureInfo.InvariantCulture)).ToList();
+            // Each rating is taken at the impact of the finding it rated; the keys are item keys.
+            var niI = vl.Where(x => x.Value.V == 2).Select(x => x.Value.Impact).ToList();
+            var usefulI = vl.Where(x => x.Value.V == 1).Select(x => x.Value.Impact).ToList();
             // A raise needs at least three "not important" ratings and more of them than "useful"
             // ones.
             if (niI.Count < 3 || niI.Count <= usefulI.Count) return null;   // لا دليل يبرّر رفع الحدّ

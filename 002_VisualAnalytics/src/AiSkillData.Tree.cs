@@ -21,8 +21,8 @@ namespace Visual.Analytics
             TNode p = self ? a : a.Parent;
             while (p != null && seen.Add(p.Aid)) { list.Add(TLabel(c, p)); root = p; p = p.Parent; }
             list.Reverse();
-            // A top account that still names a parent is an orphan or sits under the closing tree.
-            if (root.Paid != 0 && root.Parent == null) list.Insert(0, c.L("أب مفقود (#" + root.Paid + ")", "Missing parent (#" + root.Paid + ")"));
+            // Only an orphan's parent is missing; one under the closing tree has its parent there.
+            if (root.Orphan) list.Insert(0, c.L("أب مفقود (#" + root.Paid + ")", "Missing parent (#" + root.Paid + ")"));
             return list.Count == 0 ? c.L("في أعلى الشجرة", "At the top of the tree") : string.Join(c.L(" ← ", " → "), list);
         }
 
@@ -157,7 +157,8 @@ namespace Visual.Analytics
             if (a.Cls != null || !names) return;
 
             string n = a.N, cls = null;
-            if (Has(n, TcPpe)) cls = "cppe";
+            // A مخصص form alone is accumulated depreciation only where no expense word names the charge.
+            if (Has(n, TcPpe) && (Has(n, TcPpeStrong) || !Has(n, TcExp))) cls = "cppe";
             else if (Has(n, TcAr)) cls = "car";
             else if (Has(n, TcInv)) cls = "cinv";
             else if (Has(n, TcDep)) cls = "depexp";
@@ -171,14 +172,18 @@ namespace Visual.Analytics
             else if (n.IndexOf("مستحق", StringComparison.Ordinal) >= 0 && Has(n, TcExp) && !Has(n, TcAccrX)) cls = "accrued";
             else if (Has(n, TcEq) && !Has(n, TcEqX)) cls = "equity";
             else if (Has(n, TcRev) && !Has(n, TcRevX)) cls = "rev";
-            else if (Has(n, TcExp) && !Has(n, TcExpX) || Has(n, TcExpNatR) && !Has(n, TcExpNatX)) cls = "exp";
+            // A party (company, shop, office) named after a bank or cash word is not a cash account.
+            else if (Has(n, TcCash) && !Has(n, TcCashX) && !Has(n, TcParty)) cls = "cash";
+            // Every expense by nature counts on the expense side; elsewhere only the words that name nothing else.
+            else if (Has(n, TcExp) && !Has(n, TcExpX) || Has(n, a.Pos == 'X' ? TcExpNat : TcExpNatR) && !Has(n, TcExpNatX)) cls = "exp";
             if (cls != null) set(cls, "اسمه «" + TName(c, a) + "»", "Its name «" + TName(c, a) + "»");
         }
 
         /// <summary>
         /// The severity of a kind found on the wrong side, or null when the side allows it. A
         /// kind known from use is bad there; one known from the name only warns, and not at all
-        /// when the name itself names the side it is on.
+        /// when the name itself names the side it is on. Cash has one kind for both, so a cash or
+        /// bank name that TcCashX leaves standing is bad as well.
         /// </summary>
         private static string PlaceSev(string cls, char pos, string n)
         {

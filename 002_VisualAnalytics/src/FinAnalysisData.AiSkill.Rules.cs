@@ -10,7 +10,7 @@ public static partial class AiSkillData {
     /// ربط البطاقات والدفاتر بالحسابات، وشكل شجرة الحسابات (ربط خاطئ، خلط الأطراف،
     /// حسابات موقوفة، صفة مخالفة، تكرار، رئيسي فارغ).
     /// </summary>
-    static void TreeLinks(Ctx c, TreeOut o, TreeSrc src, List<TNode> live,
+    internal static void TreeLinks(Ctx c, TreeOut o, TreeSrc src, List<TNode> live,
                           double min, bool idle, bool nums,
                           string toW, Func<string, TNode?> homeOf,
                           string repAll, string repTree) {
@@ -418,7 +418,7 @@ public static partial class AiSkillData {
         if (nums) {
             // Checked only when nums is set. A main account counts as empty when it has no
             // children and no subtree movement.
-            var empty = live.Where(t => t.Type == 1 && t.SMov == 0 && t.Kids.Count == 0)
+            var empty = live.Where(t => t.Main && t.SMov == 0 && t.Kids.Count == 0)
                             .OrderBy(t => t.Name, StringComparer.Ordinal).ToList();
             if (empty.Count > 0) {
                 var r = Agg(c, "emptymain", "info",

@@ -39,6 +39,7 @@ namespace Visual.Analytics
         static readonly HashSet<string> EntityKinds = new HashSet<string> { "customer", "item", "user", "delegate", "branch" };
         static readonly int[] MaSaleTypes = { 22, 23 };
         static readonly int[] MaBuyTypes = { 20, 21 };
+        static readonly string[] ExplainDims = { "branch", "delegate", "user", "customer", "group", "item", "paykind" };
 
         /// Shared context for one model build.
         sealed class Ctx

@@ -8,8 +8,6 @@ namespace Visual.Analytics
 {
     public static partial class SalesAnalysisData
     {
-        static readonly string[] ExplainDims = { "branch", "delegate", "user", "customer", "group", "item", "paykind", "month", "day", "dow", "hour", "band" };
-
         /// <summary>تفسير فرق الصافي بين الفترة ومثيلتها بفك البُعد موضع النقر إلى الأبعاد الأخرى —
         /// أثر الحجم (عدد الفواتير) مقابل أثر القيمة (متوسط الفاتورة)، مفاتيح تغيّرت مساهمتها
         /// (جديدة/مفقودة)، ومن يقف وراء التغيّر.</summary>
