@@ -252,7 +252,7 @@ namespace Visual.Analytics.VatAudit {
 
         /// <summary>Stores an uploaded file through Add and drops the other cases older than keepDays. The
         /// detected mapping is not stored: a stored Map marks a reconciled case, and only SaveRecon writes it.</summary>
-        public static UploadResult Upload(string cs, string fileName, FileMapping map, byte[] data, string via, int keepDays, string user)
+        public static UploadResult Upload(string cs, string fileName, byte[] data, string via, int keepDays, string user)
         {
             var res = new UploadResult { Kept = keepDays };
             try

@@ -398,7 +398,7 @@ namespace BelroMex.Controllers
                     return Json(new { ok = false, error = ar ? "لم يُعرَف عمود الرقم الضريبي: اسحب أعمدة الرقم الضريبي والمبالغ من الشبكة." : "The VAT number column was not recognised: drag the VAT number and amount columns from the grid." });
 
                 var got = await Task.Run(() => Visual.Analytics.VatAudit.VatAuditCases.Upload(c.Cs, name,
-                    detected, data, PreVia, old, s.UserName ?? "")).ConfigureAwait(false);
+                    data, PreVia, old, s.UserName ?? "")).ConfigureAwait(false);
                 if (got.Error != null) return Json(new { ok = false, error = got.Error });
 
                 // This drops any sheets cached under the returned id, so CaseOpen reads the file
