@@ -130,11 +130,12 @@ namespace Visual.Analytics
                     {
                         // Findings with no item key are not tracked. Only the first finding per
                         // item key within a skill is used.
-                        if (string.IsNullOrEmpty(f.ItemKey) || !seen.Add(f.ItemKey)) continue;
+                        string ik = Cut(f.ItemKey, 100);
+                        if (string.IsNullOrEmpty(f.ItemKey) || !seen.Add(ik)) continue;
                         // Impact is stored as an absolute value.
                         double imp = Math.Abs(f.Impact);
                         Row x;
-                        if (rows.TryGetValue(sk + "|" + f.ItemKey, out x)
+                        if (rows.TryGetValue(sk + "|" + ik, out x)
                             // إعادة ظهور بند كان معلَّماً "زال" تُحسب جديدة وتُنقل إلى الحالي
                             && !x.Gone.HasValue)
                         {
@@ -149,11 +150,11 @@ namespace Visual.Analytics
                             // check changed. They are never reported as new.
                             x = new Row
                             {
-                                Skill = sk, Item = f.ItemKey, Subject = f.Subject, Code = f.Code, Sev = f.Sev,
+                                Skill = sk, Item = ik, Subject = f.Subject, Code = f.Code, Sev = f.Sev,
                                 First = now, Last = now, FirstImp = imp, LastImp = imp,
                                 Origin = (byte)(!changed && cmp != null ? 0 : 1)
                             };
-                            rows[sk + "|" + f.ItemKey] = x;
+                            rows[sk + "|" + ik] = x;
                         }
                         upsert.Add(x);
                     }
@@ -161,7 +162,7 @@ namespace Visual.Analytics
                     foreach (var f in kv.Value)
                     {
                         Row x;
-                        if (!string.IsNullOrEmpty(f.ItemKey) && rows.TryGetValue(sk + "|" + f.ItemKey, out x))
+                        if (!string.IsNullOrEmpty(f.ItemKey) && rows.TryGetValue(sk + "|" + Cut(f.ItemKey, 100), out x))
                         {
                             f.Since = Iso(x.First);
                             f.FirstImpact = Math.Round(x.FirstImp, 2);
