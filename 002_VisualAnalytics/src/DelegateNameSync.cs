@@ -78,7 +78,7 @@ namespace Visual.Analytics
                 string fmtCust =
                     "UPDATE tblCustSupp SET Delegate = CASE WHEN @oe <> '' AND @oe <> @oa AND {0} = @oe THEN @ne ELSE @na END " +
                     "WHERE (MyDelegateID = @id AND ISNULL(Delegate,'') <> @na AND ISNULL(Delegate,'') <> @ne) " +
-                    "   OR (ISNULL(MyDelegateID,0) = 0 AND @oa <> '' AND @oa <> @na AND Delegate IN (@oa, @oe) " +
+                    "   OR (ISNULL(MyDelegateID,0) = 0 AND @oa <> '' AND @oa <> @na AND Delegate IN (@oa, NULLIF(@oe,'')) " +
                     "       AND NOT EXISTS (SELECT 1 FROM tblEmpProf e WHERE e.Tp = 12 AND e.NatID <> @id " +
                     "AND (e.ANa = tblCustSupp.Delegate OR e.ENa = tblCustSupp.Delegate)))";
                 res.Customers = await ExecAsync(cn, res, string.Format(fmtCust, "ISNULL(Delegate,'')"), delegateId, na, ne, oa, oe).ConfigureAwait(false);
