@@ -80,7 +80,7 @@ public static partial class AiSkillData {
 
         // §1ب حساب واحد تشير إليه بطاقة عميل وبطاقة مورد معاً، أو بطاقات أطراف عدّة:
         // كشف الحساب وأعمار الديون تخلط الأطراف معاً.
-        foreach (var grp in cards.GroupBy(x => x.Aid).Where(g => g.Key != 0)) {
+        foreach (var grp in cards.GroupBy(x => x.Aid).Where(g => g.Key != 0 && g.Count() > 1)) {
             // g is dereferenced without a null check from here on, so this skip has to cover every
             // case where LinkBad leaves g null.
             if (LinkBad(src.Nodes, grp.Key, out var g) == "miss") continue;
@@ -352,12 +352,12 @@ public static partial class AiSkillData {
                                 .GroupBy(t => new { t.Parent, t.Name })
                                 .Where(g => g.Count() > 1)) {
             var items = grp.OrderBy(t => t.Name, StringComparer.Ordinal).ToList();
-            int busy = items.Count(t => t.SMov > 0);
+            int busy = items.Count(t => (t.Leaf ? t.Mov : t.SMov) > 0);
             // With fewer than two moving copies, the group goes to the aggregate list instead. A
             // group with no movement at all goes there only when idle is set.
             if (busy < 2) { if ((busy > 0 || idle)) dupG.Add(items); continue; }
-            double bal = items.Sum(t => t.SBal);
-            // The threshold is checked against the combined subtree balance of all copies.
+            double bal = Math.Abs(items.Sum(t => t.Leaf ? t.Bal : t.SBal));
+            // The threshold is checked against the absolute combined balance of all copies.
             if (!(min <= 0) && bal < min) continue;
             var first = items[0];
             // All copies share one name, so the name sort keeps their order in live. The key joins
@@ -401,7 +401,7 @@ public static partial class AiSkillData {
             int dA = dupG.Sum(g => g.Count);
             var r = Agg(c, "dupidle", "info",
                 c.L("حسابات مكررة لا حركة على مكررها", "Duplicate accounts whose copy has no movement"),
-                dupG.Sum(g => g.Sum(t => t.SBal)),
+                dupG.Sum(g => Math.Abs(g.Sum(t => t.SBal))),
                 c.L($"{N0(dupG.Count)} {(dupG.Count == 1 ? "اسم مكرر" : "أسماء مكررة")} "
                   + $"تحت الأب نفسه ({AccsNomAr(dA)}) وليس على المكرر "
                   + "حركة: أوقفوا المكرر أو احذفوه لكي لا تُسجَّل عليه حركة بالخطأ فيتوزّع "
