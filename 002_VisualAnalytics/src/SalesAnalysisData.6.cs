@@ -70,6 +70,33 @@ namespace Visual.Analytics
                     }
                 }
             }
+            if (byMid)
+            {
+                // Several items can share one category group, so the invoice count is taken from
+                // the distinct invoices of each group rather than summed per item.
+                var invs = new Dictionary<string, HashSet<string>>();
+                string dsql = "SELECT DISTINCT " + expr + " AS G, m.IID, m.IType" + p.From + p.Where;
+                using (var dcmd = p.Cmd(conn, dsql, prev, f, t1))
+                using (SqlDataReader dr = await dcmd.ExecuteReaderAsync().ConfigureAwait(false))
+                {
+                    while (await dr.ReadAsync().ConfigureAwait(false))
+                    {
+                        int dmid = (int)Convert.ToInt64(dr["G"] is DBNull ? 0 : dr["G"], CultureInfo.InvariantCulture);
+                        int dmat;
+                        int dgid = (p.MatCat.TryGetValue(dmid, out dmat) ? GroupIdOf(p.CatParent, p.C.Cat, dmat) : 0);
+                        string gk = dgid.ToString(CultureInfo.InvariantCulture);
+                        HashSet<string> set;
+                        if (!invs.TryGetValue(gk, out set)) invs[gk] = set = new HashSet<string>();
+                        set.Add(Convert.ToString(dr["IID"], CultureInfo.InvariantCulture) + "|"
+                              + Convert.ToString(dr["IType"], CultureInfo.InvariantCulture));
+                    }
+                }
+                foreach (var kv in invs)
+                {
+                    Agg2 ga;
+                    if (agg.TryGetValue(kv.Key, out ga)) ga.NI = kv.Value.Count;
+                }
+            }
             return agg;
         }
 
