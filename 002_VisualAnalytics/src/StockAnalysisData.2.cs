@@ -207,6 +207,14 @@ namespace Visual.Analytics
                     lst.Add(x);
                 }
             if (Trace != null) Trace("moves");
+            var saleDays = new Dictionary<int, int>();
+            using (var cmd = Cmd(conn,
+                "SELECT m.MID, COUNT(DISTINCT DATEDIFF(day,0,m.VDate)) AS SaleDays " +
+                "FROM tblMatMoves m WHERE " + c.M("DRNoteID") + " = 0 AND " + c.M("IIgnore") + " = 0 AND " + c.M("MKind") + " <> 11 AND " + c.M("IsDelete") + " = 0 " +
+                " AND m.IType IN (22,43) AND " + rng + " AND m.VDate < @t1" + MoveScope(c, "m") + " GROUP BY m.MID", c))
+            using (var r = await cmd.ExecuteReaderAsync().ConfigureAwait(false))
+                while (await r.ReadAsync().ConfigureAwait(false))
+                    saleDays[I(r, "MID")] = I(r, "SaleDays");
 
             await RawAsync(conn, c, m).ConfigureAwait(false);
             await CommitsAsync(conn, c, m).ConfigureAwait(false);
@@ -295,7 +303,7 @@ namespace Visual.Analytics
                     AdjQty = lst.Sum(z => z.AdjQ), FacQty = lst.Sum(z => z.FacQ),
                     MissingCostQty = lst.Sum(z => z.MissQ),
                     LossLines = lst.Sum(z => z.LossLn), LossValue = lst.Sum(z => z.LossV),
-                    SaleDays = lst.Sum(z => z.SaleDays),
+                    SaleDays = saleDays.TryGetValue(kv.Key, out int sdays) ? sdays : 0,
                     LastSale = IsoN(lst.Max(z => z.LastSale)),
                     LastBuy = IsoN(lst.Max(z => z.LastBuy)),
                     LastMove = IsoN(lst.Max(z => z.LastMove)),
