@@ -199,7 +199,8 @@ namespace Visual.Analytics
                         // the balance.
                         var q = Math.Abs(F(r, "Q"));
                         DateTime? dd = Dt(r, "D");
-                        var hid = I(r, "HID"); var hMissing = hid <= 0; var hGone = I(r, "HDel") != 0;
+                        var hasHdr = tp == 20 || tp == 21 || tp == 42 || tp == 22 || tp == 23 || tp == 43 || tp == 32 || tp == 33;
+                        var hid = hasHdr ? I(r, "HID") : I(r, "IID"); var hMissing = hasHdr && hid <= 0; var hGone = I(r, "HDel") != 0;
                         // Both a header that cannot be found and a header flagged deleted add to
                         // this count.
                         if (hMissing || hGone) missing++;
