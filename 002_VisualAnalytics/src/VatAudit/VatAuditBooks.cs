@@ -157,7 +157,7 @@ namespace Visual.Analytics.VatAudit
                 // on any other account only add to the period counts.
                 using (var c = new SqlCommand("SELECT a.AID, ISNULL(a.ANo,''), ISNULL(a.ANa,''), ISNULL(a.ENa,''), " + (hasCardTax ? "ISNULL(a.TaxID,0)" : "0") +
                     " FROM dbo.tblAccounts a WHERE " + (hasCardTax ? "ISNULL(a.TaxID,0) > 0 OR " : "") +
-                    "a.AID IN (SELECT (CASE WHEN d.EDtype = 1 THEN d.AIDDebt ELSE d.AIDCredit END) FROM dbo.tblEntryDetails d WHERE d.Etype IN (1,7,8) AND ISNULL(d.TaxID,0) > 0)", cn) { CommandTimeout = 300 })
+                    "a.AID IN (SELECT (CASE WHEN d.EDtype = 1 THEN d.AIDDebt ELSE d.AIDCredit END) FROM " + lines + " d WHERE d.Etype IN (1,7,8) AND ISNULL(d.TaxID,0) > 0)", cn) { CommandTimeout = 300 })
                 using (var r = c.ExecuteReader())
                     while (r.Read())
                     {
@@ -451,7 +451,7 @@ namespace Visual.Analytics.VatAudit
                     string lines = VatVoucherSql.LinesFor(vbr), heads = VatVoucherSql.HeadsFor(vbr);
                     // Output VAT counts credit lines as positive. Input VAT counts debit lines as
                     // positive. Lines without a matching class are dropped by the inner join.
-                    using (var c = new SqlCommand("SELECT " + EnBranch + @" AS Br, SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat("ISNULL(d.Ltotal,0)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END), SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat("ISNULL(d.Ltotal,0)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END)
+                    using (var c = new SqlCommand("SELECT " + EnBranch + @" AS Br, SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat("(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END), SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat("(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END)
 FROM " + lines + " d INNER JOIN " + heads + @" e ON e.EID = d.EID AND e.VSrc = d.VSrc
 INNER JOIN dbo.tblMatClass c ON c.CLAID = d.TaxID
 WHERE d.Etype IN (1,7,8) AND ISNULL(d.TaxID,0) > 0 AND ISNULL(e.IsDelete,0) = 0
