@@ -48,7 +48,7 @@ namespace Visual.Analytics.VatAudit
             public int Party, Lines;
             public DateTime Date;
             public string INum, Name, CardTrn, InvTrn, InvName, Country, BookNo;
-            public bool HasCard;
+            public bool HasCard, NoMat;
             public decimal Vat, Total, Expected;
         }
 
@@ -197,7 +197,8 @@ namespace Visual.Analytics.VatAudit
                                 CardTrn = S(rd, 13).Trim(),
                                 Country = S(rd, 14).Trim(),
                                 InvTrn = S(rd, 15).Trim(),
-                                InvName = S(rd, 16).Trim()
+                                InvName = S(rd, 16).Trim(),
+                                NoMat = !hasMat
                             };
                             // If the name is blank in the chosen language, the other language's
                             // name is used.
@@ -386,7 +387,7 @@ namespace Visual.Analytics.VatAudit
                 // The test uses the unrounded difference. Only the shown difference is rounded.
                 // Returns and zero-VAT documents are tested too.
                 decimal diff = R2(h.Vat - h.Expected);
-                if (Math.Abs(h.Vat - h.Expected) > RateTol(h.Lines))
+                if (!h.NoMat && Math.Abs(h.Vat - h.Expected) > RateTol(h.Lines))
                 {
                     var r = Row(4, h, brMap, ar);
                     r.Expected = R2(h.Expected);
