@@ -260,6 +260,7 @@ namespace Visual.Analytics.VatAudit
             // Without the IID column the join cannot run, so no date findings are returned.
             if (!VatAuditStats.HasColumn(cn, "tblSaleInvoice", "IID")) return list;
             bool pending = VatAuditStats.HasColumn(cn, "tblSaleInvoice", "IsPending");
+            bool hasProp = VatAuditStats.HasColumn(cn, "tblSaleInvoice", "PropID");
             // The type and number conditions apply only when the index row has them, and a blank
             // book number matches any number. A document qualifies when either its issue date or
             // its book date falls in the period, so a mismatch across the period boundary is
@@ -268,7 +269,7 @@ namespace Visual.Analytics.VatAudit
 @"SELECT x.VatInfoId, x.InvId, ISNULL(x.InvNum,''), ISNULL(x.XmlId,''), ISNULL(x.Uuid,''),
        ISNULL(x.TypeCode,''), ISNULL(x.TypeName,''), x.IssueDate, ISNULL(x.IssueTime,''),
        x.SendDate, ISNULL(x.BuyerTrn,''), x.Icv, ISNULL(x.VatAmount,0), ISNULL(x.TotalAmount,0),
-       ISNULL(x.SellerTrn,''), i.IDate, i.IType, ISNULL(i.PropID,0)
+       ISNULL(x.SellerTrn,''), i.IDate, i.IType, " + (hasProp ? "ISNULL(i.PropID,0)" : "0") + @"
 FROM dbo.tblVatAuditIdx x
 JOIN dbo.tblSaleInvoice i ON i.IID = x.InvId
     AND (ISNULL(x.InvTp,0) = 0 OR x.InvTp = i.IType)
