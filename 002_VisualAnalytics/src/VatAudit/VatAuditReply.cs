@@ -241,7 +241,7 @@ namespace Visual.Analytics.VatAudit
             // through its penny effect. Category 8 is left out, because those documents are not in
             // the file total.
             foreach (int c in new int[] { 4, 3, 2, 5, 6, 7, 9, 1 })
-                if (s.Counts[c] > 0 || s.Effects[c] != 0m)
+                if (c == 1 ? Math.Abs(s.Effects[c]) >= 0.01m : s.Counts[c] > 0 || s.Effects[c] != 0m)
                     sum.Rows.Add(new object[] { (ar ? "ناقص: " : "Less: ") + CategoryName(c, ar), s.Counts[c], s.Effects[c] });
             // The count here is distinct UUIDs, not file lines.
             sum.Rows.Add(new object[] { ar ? "المقبول لدى المنصة للمستندات نفسها" : "Accepted by ZATCA for the same documents", s.UniqueUuids, s.OurForFile });
