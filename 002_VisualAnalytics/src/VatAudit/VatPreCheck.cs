@@ -765,14 +765,18 @@ namespace Visual.Analytics.VatAudit {
             var types = new Dictionary<int, int>();
             Action<SqlDataReader> take = rd => {
                 int id = I(rd, "IID");
-                if (!byId.TryGetValue(id, out var o)) byId[id] = o = new PreOrig { Iid = id, Num = S(rd, "INum"), Tax = D(rd, "TaxTotal") };
-                types[id] = I(rd, "IType");
+                int tp = I(rd, "IType");
+                // A sale and a return can share an IID. The sale is kept, and every field comes
+                // from one row.
+                if (types.TryGetValue(id, out int had) && had == 22 && tp != 22) return;
+                if (!byId.TryGetValue(id, out var o) || had != tp) byId[id] = o = new PreOrig { Iid = id, Num = S(rd, "INum"), Tax = D(rd, "TaxTotal") };
+                types[id] = tp;
                 Guid? g = rd.IsDBNull(rd.GetOrdinal("Guid")) ? (Guid?)null : (Guid)rd["Guid"];
                 guidOfId[id] = g.HasValue ? g.Value.ToString() : "";
                 if (g.HasValue) byGuid[g.Value] = o;
             };
             foreach (var block in Chunks(ids, 900)) {
-                using (var cmd = new SqlCommand("SELECT IID, IType, INum, Guid, TaxTotal FROM dbo.tblSaleInvoice WHERE IID IN (" + string.Join(",", block) + ")", cn)) {
+                using (var cmd = new SqlCommand("SELECT IID, IType, INum, Guid, TaxTotal FROM dbo.tblSaleInvoice WHERE IType = 22 AND IID IN (" + string.Join(",", block) + ")", cn)) {
                     cmd.CommandTimeout = 300;
                     using (var rd = cmd.ExecuteReader()) while (rd.Read()) take(rd);
                 }
