@@ -53,27 +53,20 @@ namespace Visual.Analytics.VatAudit
             {
                 return new List<PreOdd>();
             }
-            try
+            Dictionary<int, TaxClassInfo> cls;
+            int company = 0;
+            using (var cn = new SqlConnection(cs))
             {
-                Dictionary<int, TaxClassInfo> cls;
-                int company = 0;
-                using (var cn = new SqlConnection(cs))
-                {
-                    cn.Open();
-                    cls = VatAuditBooks.TaxClasses(cn, ar);
-                    // The company fallback is only needed when some line's card carries no sale class.
-                    if (raws.Any(r => r.Lines.Any(l => !SaleClass(cls, l.CardClassId))))
-                        company = CompanyUsual(cn, cls, toExclusive);
-                }
-                TaxClassInfo uc;
-                // usual is set only when the company default resolved to a known class.
-                if (company > 0 && cls.TryGetValue(company, out uc)) usual = Label(uc);
-                return Of(raws, evaluated, cls, company, ar);
+                cn.Open();
+                cls = VatAuditBooks.TaxClasses(cn, ar);
+                // The company fallback is only needed when some line's card carries no sale class.
+                if (raws.Any(r => r.Lines.Any(l => !SaleClass(cls, l.CardClassId))))
+                    company = CompanyUsual(cn, cls, toExclusive);
             }
-            catch (Exception ex) when (ex is SqlException || ex is InvalidOperationException)
-            {
-                return new List<PreOdd>();
-            }
+            TaxClassInfo uc;
+            // usual is set only when the company default resolved to a known class.
+            if (company > 0 && cls.TryGetValue(company, out uc)) usual = Label(uc);
+            return Of(raws, evaluated, cls, company, ar);
         }
 
         // The class most often billed on lines of SALE invoices (types 22, 23) over the year ending at the
