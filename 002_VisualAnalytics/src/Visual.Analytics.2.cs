@@ -40,7 +40,7 @@ namespace Visual.Analytics {
             // The time of day is discarded; only the date selects the windows.
             day = day.Date;
             if (string.IsNullOrEmpty(notDefined)) notDefined = ar ? "بدون تحديد" : "Not defined";
-            var m = new DaySummaryMetrics { Day = day.ToString("yyyy-MM-dd"), ShowProfit = showProfit };
+            var m = new DaySummaryMetrics { Day = day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), ShowProfit = showProfit };
             // Every window here is inclusive at both ends: from 00:00:00 to 23:59:59 of the day.
             DateTime lo = day, hi = day.AddDays(1).AddSeconds(-1);
             bool p1 = part == 0 || part == 1, p2 = part == 0 || part == 2, p3 = part == 0 || part == 3;
@@ -480,7 +480,7 @@ namespace Visual.Analytics {
             // still carry their date.
             DateTime from = day.AddDays(-13), hi = day.AddDays(1).AddSeconds(-1);
             var pts = new DsPoint[14];
-            for (int i = 0; i < 14; i++) pts[i] = new DsPoint { Day = from.AddDays(i).ToString("yyyy-MM-dd") };
+            for (int i = 0; i < 14; i++) pts[i] = new DsPoint { Day = from.AddDays(i).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) };
             using (var cmd = Cmd(conn, "SELECT DATEDIFF(day, @from, IDate) AS Dd, " +
                 "SUM(CASE WHEN IType = 22 THEN (Total-Dis)*Rate ELSE -((Total-Dis)*Rate) END), " +
                 "SUM(CASE WHEN IType = 22 THEN Profit WHEN IType = 23 THEN -Profit ELSE 0 END), " +

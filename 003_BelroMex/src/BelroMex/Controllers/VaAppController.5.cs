@@ -508,7 +508,7 @@ namespace BelroMex.Controllers
                 parseErrors  = r.ParseErrors,
                 done         = r.Done,
                 noArchive    = r.NoArchive,
-                last         = r.LastIndexedAt.HasValue ? r.LastIndexedAt.Value.ToString("yyyy-MM-dd HH:mm") : ""
+                last         = r.LastIndexedAt.HasValue ? r.LastIndexedAt.Value.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) : ""
             };
         }
 
