@@ -439,7 +439,7 @@ namespace BelroMex.Data
         public bool IsMain { get; set; }
         public long VatAuditPerm { get; set; }
 
-        public bool CanBackup => IsMain || (Opt3 & MNUhideAll) == 1;
+        public bool CanBackup => IsMain || HasBit(Opt3, MNUhideAll);
 
         /// <summary>Is one of the user's own UsersMenuHide denials on this menu?</summary>
         public bool CanSeeMenuItem(string key)
