@@ -143,6 +143,15 @@ public class AiSkillRulesTests
         var empty = Assert.Single(o.Raws, r => r.Group == "K:emptymain");
         Assert.Equal(1, o.Units[empty.Key]);
         Assert.Equal("115 Empty", Assert.Single(empty.Facts).L);
+        // A card alone on its account shares it with nobody, and duplicates in credit pass a minimum.
+        foreach (var t in live) { t.Bal = -t.Bal; t.SBal = -t.SBal; }
+        var src = new AiSkillData.TreeSrc();
+        src.Nodes[2] = live[1];
+        src.Cards.Add(new AiSkillData.TCard { Mid = 7, Type = 1, Aid = 2, Name = "Ali" });
+        o = new AiSkillData.TreeOut();
+        AiSkillData.TreeLinks(new AiSkillData.Ctx(), o, src, live, 5, false, true, "2026-03-31", k => null, "", "");
+        Assert.Equal(40, Assert.Single(o.Raws, r => r.Group == "K:dup").Impact);
+        Assert.DoesNotContain(o.Raws, r => r.Group == "K:cardshare");
     }
 }
 
