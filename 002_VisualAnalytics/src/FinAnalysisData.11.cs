@@ -9,7 +9,7 @@ namespace Visual.Analytics
     {
         internal sealed partial class ClsProbe
         {
-            private Dictionary<int, List<(string Code, int Sec, int Exp, bool UseMap, bool Contra)>> Map
+            private Dictionary<int, List<(string Code, int Stmt, int Section, bool WithKids, bool Contra)>> Map
                 = new Dictionary<int, List<(string, int, int, bool, bool)>>();
 
             /// <summary>تصنيف دفعة حسابات بعد تبديل مؤقت للأب والجهة لبعضها، ثم إرجاع القيم الأصلية.</summary>
@@ -59,9 +59,9 @@ namespace Visual.Analytics
                     if (me != null)
                     {
                         r.Code = me.Value.Code;
-                        // Sec is taken only from a type-2 entry within sections 1 to 5; anything
+                        // Sec is taken only from a statement-2 entry within sections 1 to 5; anything
                         // else gives 0.
-                        r.Sec = me.Value.Type == 2 && me.Value.Sec >= 1 && me.Value.Sec <= 5
+                        r.Sec = me.Value.Stmt == 2 && me.Value.Sec >= 1 && me.Value.Sec <= 5
                               ? me.Value.Sec : 0;
                     }
                 }
@@ -103,7 +103,7 @@ namespace Visual.Analytics
             }
 
             /// <summary>بند [AccMap] لهذا الحساب نفسه أولاً، ثم البنود الموروثة من آبائه صعوداً نحو الجذر.</summary>
-            private (string Code, int Type, int Sec)? MapOf(Acc a, string only)
+            private (string Code, int Stmt, int Sec)? MapOf(Acc a, string only)
             {
                 var x = a; int g = 0; bool first = true;
                 while (x != null && g++ < 200)
@@ -112,7 +112,7 @@ namespace Visual.Analytics
                     // parent's, and within a level the first usable entry in list order.
                     if (Map.TryGetValue(x.Aid, out var lst))
                         foreach (var t in lst)
-                            if (first || t.UseMap)
+                            if (first || t.WithKids)
                             {
                                 // With only set, the first non-contra entry whose code matches it
                                 // case-insensitively is returned; without it, the first non-contra
@@ -123,7 +123,7 @@ namespace Visual.Analytics
                                     if (!string.Equals(t.Code, only, StringComparison.OrdinalIgnoreCase)) continue;
                                 }
                                 else if (t.Contra) continue;
-                                return (t.Code, t.Sec, t.Exp);
+                                return (t.Code, t.Stmt, t.Section);
                             }
                     if (x.Paid > 0 && x.Paid != x.Aid && C.Accs.TryGetValue(x.Paid, out var p))
                     { x = p; first = false; }
