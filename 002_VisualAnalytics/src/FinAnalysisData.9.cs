@@ -9,25 +9,25 @@ namespace Visual.Analytics
     public static partial class FinAnalysisData
     {
         /// <summary>تقدير نقطة التعادل والهامش الأمان بطريقة مبسّطة مشروحة: القاعدة الثابتة (المعلومة شهرياً) ÷ نسبة المساهمة. تقديري ويعتمد تصنيف الحسابات (متغير/ثابت) وفئات المصروفات.</summary>
-        private static void ExpBreakEven(ExpAnaResult res, AnaCtx c, Dictionary<int, ExpAccStat> stats, Dictionary<string, (double Dr, double Cr)> byM)
+        private static void ExpBreakEven(ExpAnaResult res, AnaCtx c, Dictionary<int, ExpAccStat> stats, Dictionary<string, (double Net, double Profit)> byM)
         {
             // Needs at least 3 months of data and positive sales in byM; otherwise HasBreakEven
             // stays false and the break-even fields are left as they are.
             double sales = 0; int m = 0;
-            double expSum = 0;
-            // Dr is summed as sales and Cr as the expense side. The month count m becomes the
-            // divisor for the monthly average sales.
-            foreach (KeyValuePair<string, (double Dr, double Cr)> kv in byM) { sales += kv.Value.Dr; expSum += kv.Value.Cr; m++; }
+            double profit = 0;
+            // Net is summed as sales and Profit as the invoices' profit. The month count m becomes
+            // the divisor for the monthly average sales.
+            foreach (KeyValuePair<string, (double Net, double Profit)> kv in byM) { sales += kv.Value.Net; profit += kv.Value.Profit; m++; }
             if (m >= 3 && sales > 0.005)
             {
-                double crRatio = expSum / sales;
+                double profitRatio = profit / sales;
                 double expVarSales = 0;
                 // Only accounts marked "variable" outside the DIRECT category are taken, summing
                 // all their monthly values.
                 expVarSales = res.Accounts.Where(a => a.Behavior == "variable" && a.Cat != "DIRECT").Sum(a => a.M.Sum());
-                // Contribution ratio is the Cr-to-sales ratio less the variable-to-sales ratio.
+                // Contribution ratio is the profit-to-sales ratio less the variable-to-sales ratio.
                 // For example, 0.55 − 0.30 = 0.25.
-                double contrib = crRatio - expVarSales / sales;
+                double contrib = profitRatio - expVarSales / sales;
                 // Below 2% contribution, the result is not published. The threshold also keeps the
                 // division on the next line from a near-zero or negative divisor.
                 if (contrib > 0.02)
