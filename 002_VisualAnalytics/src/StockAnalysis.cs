@@ -58,10 +58,7 @@ namespace Visual.Analytics
             /// </summary>
             public double AdjQ, FacQ, MissQ;          // adjust qty / factor-out qty / sold w/o cost
             public double LossV; public int LossLn;   // issue-voucher value / lines
-            /// <summary>
-            /// SaleDays counts days with a sale, not sales lines.
-            /// </summary>
-            public int SaleDays, OrdN;
+            public int OrdN;
             public double Commit, ConsQ;              // committed on open orders; consumption
             /// <summary>
             /// True when the cell's warehouse is flagged as transit.

@@ -167,7 +167,6 @@ namespace Visual.Analytics
                 "SUM(CASE WHEN m.IType IN (22,43) AND " + rng + " THEN " + c.M("MissingCostQty") + " ELSE 0 END) AS MissQ, " +
                 "SUM(CASE WHEN m.IType IN (22,43) AND " + rng + " AND " + c.M("RowProfit") + " < 0 THEN 1 ELSE 0 END) AS LossLn, " +
                 "SUM(CASE WHEN m.IType IN (22,43) AND " + rng + " AND " + c.M("RowProfit") + " < 0 THEN " + c.M("RowProfit") + " ELSE 0 END) AS LossV, " +
-                "COUNT(DISTINCT CASE WHEN m.IType IN (22,43) AND " + rng + " THEN DATEDIFF(day,0,m.VDate) END) AS SaleDays, " +
                 "MAX(CASE WHEN m.IType IN (22,43) THEN m.VDate END) AS LastSale, " +
                 "MAX(CASE WHEN m.IType IN (20,42) THEN m.VDate END) AS LastBuy, " +
                 "MAX(CASE WHEN m.IType IN (22,43,33,39) THEN m.VDate END) AS LastOut, " +
@@ -193,7 +192,6 @@ namespace Visual.Analytics
                         BuyQ = D(r, "BuyQ"), BuyV = D(r, "BuyV"), TrIn = D(r, "TrIn"),
                         TrOut = D(r, "TrOut"), AdjQ = D(r, "AdjQ"), FacQ = D(r, "FacQ"),
                         MissQ = D(r, "MissQ"), LossLn = I(r, "LossLn"), LossV = D(r, "LossV"),
-                        SaleDays = I(r, "SaleDays"),
                         LastSale = Dt(r, "LastSale"), LastBuy = Dt(r, "LastBuy"),
                         LastMove = Dt(r, "LastMove"), FirstMove = Dt(r, "FirstMove"),
                         LastOut = Dt(r, "LastOut"),
