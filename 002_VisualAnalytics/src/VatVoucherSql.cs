@@ -30,6 +30,10 @@ namespace Visual.Analytics
         public const string Lines = "(" + JournalLines + " UNION ALL " + TakePayLines + ")";
         public const string Heads = "(" + JournalHeads + " UNION ALL " + TakePayHeads + ")";
         /// <summary>
+        /// A line's amount, with the lines aliased d: Ltotal, or Total where Ltotal is empty.
+        /// </summary>
+        public const string LineAmount = "(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)";
+        /// <summary>
         /// PID and EID can share values, so the join also matches VSrc. It names tblEntryDetails
         /// and tblEntry, so Lines and Heads must be aliased with those names.
         /// </summary>

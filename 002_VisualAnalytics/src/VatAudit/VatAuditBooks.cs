@@ -205,7 +205,7 @@ namespace Visual.Analytics.VatAudit
                 var missingE = new HashSet<long>();               // قيود مخالفة
                 using (var c = new SqlCommand(
                     "SELECT d.EID, ISNULL(e.Enum,''), d.Edate, ISNULL(e.PropID,0), " + EnBranch + ", d.EDtype, " + EnAccount +
-                    ", CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END, ISNULL(d.TaxID,0), ISNULL(d.Note,''), ISNULL(d.Etype,1), d.EDID, d.VSrc " +
+                    ", " + VatVoucherSql.LineAmount + ", ISNULL(d.TaxID,0), ISNULL(d.Note,''), ISNULL(d.Etype,1), d.EDID, d.VSrc " +
                     "FROM " + lines + " d INNER JOIN " + heads + " e ON e.EID = d.EID AND e.VSrc = d.VSrc " +
                     "WHERE d.Etype IN (1,7,8) AND ISNULL(e.IsDelete,0) = 0 AND d.Edate >= @f AND d.Edate < @t" +
                     (branch > 0 ? " AND " + EnBranch + " = @b" : "") + " ORDER BY d.Edate, d.EID, d.VSrc, d.EDID", cn) { CommandTimeout = 300 })
@@ -451,7 +451,7 @@ namespace Visual.Analytics.VatAudit
                     string lines = VatVoucherSql.LinesFor(vbr), heads = VatVoucherSql.HeadsFor(vbr);
                     // Output VAT counts credit lines as positive. Input VAT counts debit lines as
                     // positive. Lines without a matching class are dropped by the inner join.
-                    using (var c = new SqlCommand("SELECT " + EnBranch + @" AS Br, SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat("(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END), SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat("(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END)
+                    using (var c = new SqlCommand("SELECT " + EnBranch + @" AS Br, SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END), SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", incl.Ent) + @" ELSE 0 END)
 FROM " + lines + " d INNER JOIN " + heads + @" e ON e.EID = d.EID AND e.VSrc = d.VSrc
 INNER JOIN dbo.tblMatClass c ON c.CLAID = d.TaxID
 WHERE d.Etype IN (1,7,8) AND ISNULL(d.TaxID,0) > 0 AND ISNULL(e.IsDelete,0) = 0

@@ -390,9 +390,9 @@ namespace Visual.Analytics.VatAudit
                     string vt = vals(cmd);
                     cmd.CommandText = "SELECT p.K, "
                         + "SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * "
-                        + VatInclSql.EntryVat("(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + " ELSE 0 END), "
+                        + VatInclSql.EntryVat(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", incl.Ent) + " ELSE 0 END), "
                         + "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * "
-                        + VatInclSql.EntryVat("(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)", "ISNULL(c.AddPCent,0)", "d", incl.Ent) + " ELSE 0 END) "
+                        + VatInclSql.EntryVat(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", incl.Ent) + " ELSE 0 END) "
                         + "FROM " + vt + " INNER JOIN " + VatVoucherSql.LinesFor(hasTakePay) + " d ON d.Edate >= p.F AND d.Edate < p.T "
                         + "INNER JOIN " + VatVoucherSql.HeadsFor(hasTakePay) + " e ON e.EID = d.EID AND e.VSrc = d.VSrc "
                         + "INNER JOIN dbo.tblMatClass c ON c.CLAID = d.TaxID "

@@ -219,23 +219,21 @@ namespace Visual.Analytics.VatAudit
             if (TableExists(cn, "tblEntryDetails") && TableExists(cn, "tblEntry") && TableExists(cn, "tblMatClass"))
             {
                 bool hasPay = TableExists(cn, "tblTakePayment");
-                // A line whose Ltotal is empty holds its amount in Total.
-                string amt = "(CASE WHEN ISNULL(d.Ltotal,0) = 0 THEN ISNULL(d.Total,0) ELSE d.Ltotal END)";
                 using (var q = new SqlCommand(
                     "SELECT d.VSrc, d.EID, MAX(ISNULL(e.Enum,'')), MIN(d.Edate), MIN((CASE WHEN ISNULL(d.BranchID,0) > 0 THEN d.BranchID ELSE ISNULL(e.BranchID,0) END)), " +
                     "MAX(ISNULL(e.PropID,0)), " +
                     // Under either rule it is the same line; what moves is how
                     // the money splits between net and VAT on that line.
                     (incl.Ent ?
-                      ("SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryNet(amt, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END), " +
-                       "SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat(amt, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END), " +
-                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryNet(amt, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END), " +
-                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat(amt, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END) ") :
+                      ("SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryNet(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END), " +
+                       "SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END), " +
+                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryNet(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END), " +
+                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatInclSql.EntryVat(VatVoucherSql.LineAmount, "ISNULL(c.AddPCent,0)", "d", true) + " ELSE 0 END) ") :
                     // exact: the line amount is the net and the tax is charged on top
-                      ("SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + amt + " ELSE 0 END), " +
-                       "SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + amt + " * ISNULL(c.AddPCent,0) / 100 ELSE 0 END), " +
-                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + amt + " ELSE 0 END), " +
-                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + amt + " * ISNULL(c.AddPCent,0) / 100 ELSE 0 END) ")) +
+                      ("SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatVoucherSql.LineAmount + " ELSE 0 END), " +
+                       "SUM(CASE WHEN c.Opt2 IN (26,28) THEN (CASE WHEN d.EDtype = 2 THEN 1 ELSE -1 END) * " + VatVoucherSql.LineAmount + " * ISNULL(c.AddPCent,0) / 100 ELSE 0 END), " +
+                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatVoucherSql.LineAmount + " ELSE 0 END), " +
+                       "SUM(CASE WHEN c.Opt2 IN (25,27) THEN (CASE WHEN d.EDtype = 1 THEN 1 ELSE -1 END) * " + VatVoucherSql.LineAmount + " * ISNULL(c.AddPCent,0) / 100 ELSE 0 END) ")) +
                     "FROM " + VatVoucherSql.LinesFor(hasPay) + " d INNER JOIN " + VatVoucherSql.HeadsFor(hasPay) + " e ON e.EID = d.EID AND e.VSrc = d.VSrc " +
                     "INNER JOIN dbo.tblMatClass c ON c.CLAID = d.TaxID " +
                     "WHERE d.Etype IN (1,7,8) AND ISNULL(d.TaxID,0) > 0 AND c.Opt2 IN (25,26,27,28) " +
