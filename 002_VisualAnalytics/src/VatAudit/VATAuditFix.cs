@@ -235,7 +235,7 @@ CREATE TABLE dbo.tblVatAuditLog(
         {
             var byInv = AcceptedByInv(cs, iids, allowedTrns);
             List<string> errors;
-            return ApplyHeaders(cs, iids.Where(i => byInv.ContainsKey(i) && byInv[i].Any(a => a.Accepted)), user, via, out errors);
+            return ApplyHeaders(cs, iids.Where(i => byInv.ContainsKey(i) && byInv[i].Any(a => a.Accepted)), allowedTrns, user, via, out errors);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ CREATE TABLE dbo.tblVatAuditLog(
         /// Per-invoice failures go to errors and the loop continues. Invoices skipped as already
         /// cleared or reported, or matched by no update, are neither counted nor listed as errors.
         /// </summary>
-        public static int ApplyHeaders(string cs, IEnumerable<int> iids, string user, string source, out List<string> errors)
+        public static int ApplyHeaders(string cs, IEnumerable<int> iids, ICollection<string> allowedTrns, string user, string source, out List<string> errors)
         {
             errors = new List<string>();
             int done = 0;
@@ -287,9 +287,10 @@ CREATE TABLE dbo.tblVatAuditLog(
                             if (an == "1" || an == "2") { tr.Rollback(); continue; }
                             int vatInfoId = 0; string hdrCode = "", qrArc = "", xmlId = "";
                             // Takes the newest accepted row whose type and number match, or whose
-                            // type or number is blank, mirroring Find's choice of the newest.
+                            // type or number is blank, and whose seller TRN is blank or allowed,
+                            // mirroring Find's choice of the newest.
                             using (var rd = new SqlCommand(
-                                "SELECT TOP 1 v.Id, v.InvSendStatus, CONVERT(varchar(max), v.InvQrCode), ISNULL(x.XmlId,'') " +
+                                "SELECT v.Id, v.InvSendStatus, CONVERT(varchar(max), v.InvQrCode), ISNULL(x.XmlId,''), ISNULL(x.SellerTrn,'') " +
                                 "FROM dbo.tblVatInfo v LEFT JOIN dbo.tblVatAuditIdx x ON x.VatInfoId = v.Id " +
                                 "WHERE v.InvId = @id AND " + VatAuditIndex.AcceptedSql(hasTest) + " " +
                                 "AND (ISNULL(v.InvTp,0) = 0 OR v.InvTp = @tp) AND (ISNULL(v.InvNum,'') = '' OR v.InvNum = @num) " +
@@ -299,12 +300,14 @@ CREATE TABLE dbo.tblVatAuditLog(
                                 rd.Parameters.AddWithValue("@tp", t);
                                 rd.Parameters.AddWithValue("@num", num);
                                 using (var r = rd.ExecuteReader())
-                                    if (r.Read())
+                                    while (r.Read())
                                     {
+                                        if (allowedTrns != null && r.GetString(4).Length > 0 && !allowedTrns.Contains(r.GetString(4))) continue;
                                         vatInfoId = r.GetInt32(0);
                                         hdrCode = VatAuditIndex.HeaderCode(r.IsDBNull(1) ? "" : r.GetString(1));
                                         qrArc = r.IsDBNull(2) ? "" : r.GetString(2);
                                         xmlId = r.GetString(3);
+                                        break;
                                     }
                             }
                             // An Id of 0 means no accepted archive row matched.

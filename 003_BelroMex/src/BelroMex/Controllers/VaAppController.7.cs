@@ -29,7 +29,7 @@ namespace BelroMex.Controllers
             // errors is whatever ApplyHeaders hands back through out, so the reply may carry a
             // null errors field.
             List<string> errors = null;
-            int done = await Task.Run(() => VatAuditFix.ApplyHeaders(c.Cs, ids, s.UserName ?? "", PreVia, out errors)).ConfigureAwait(false);
+            int done = await Task.Run(() => VatAuditFix.ApplyHeaders(c.Cs, ids, c.Allowed, s.UserName ?? "", PreVia, out errors)).ConfigureAwait(false);
             return Json(new { ok = true, done, errors });
         }
 
