@@ -102,11 +102,10 @@ namespace Visual.Analytics
                     {
                         using (var alter = new SqlCommand("IF COL_LENGTH('dbo.tblCustSupp','AllBranch') IS NULL ALTER TABLE dbo.tblCustSupp ADD AllBranch INT NOT NULL CONSTRAINT DF_tblCustSupp_AllBranch DEFAULT(0)", cn))
                             alter.ExecuteNonQuery();
+                        Present[cs] = true; AbsentAt.TryRemove(cs, out at);
                     }
+                    // A failed ALTER leaves the column marked absent, and the UPDATE below throws.
                     catch (SqlException) { }
-                    // The column is marked present even if the ALTER failed. In that case the
-                    // UPDATE below throws.
-                    Present[cs] = true; AbsentAt.TryRemove(cs, out at);
                 }
                 using (var cmd = new SqlCommand(
                     "EXEC sp_executesql N'UPDATE tblCustSupp SET AllBranch = @v WHERE MID = @m', N'@v INT, @m INT', @v = @v, @m = @m", cn))
